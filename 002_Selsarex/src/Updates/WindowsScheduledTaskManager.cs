@@ -1,0 +1,4 @@
+using System.IO.Pipes;
+using System.Security.Principal;
+
+namespace Selsarex.Updates;

@@ -1,0 +1,251 @@
+using System.Buffers.Binary;
+using System.Globalization;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+using Selsarex.Messenger.Crypto;
+
+namespace Selsarex.Messenger.Client;
+
+public sealed partial class DeviceClient
+{
+    public event Action<string>? CallMediaStopRequested;
+
+    static PendingCall[] Calls(MessagingState state) => state.PendingCalls ?? [];
+
+    static bool TerminalCall(string state) => state is "rejected" or "ended" or "missed" or
+        "expired" or "revoked" or "failed";
+
+    static bool CallState(string state) => state is "creating" or "checking" or "ringing" or
+        "accepted" or "ending" or "rejected" or "ended" or "missed" or "expired" or
+        "revoked" or "failed";
+
+    /// <summary>
+    /// Replaces any entry with the same id and appends it at the end. When there are more than
+    /// eight calls, it drops terminal calls first, then "checking" calls other than the new one,
+    /// and throws if neither remains.
+    /// </summary>
+    static MessagingState PutCall(MessagingState state, PendingCall call)
+    {
+        var calls = Calls(state).Where(x => x.CallId != call.CallId).Append(call).ToArray();
+        while (calls.Length > 8)
+        {
+            var remove = calls.FirstOrDefault(x => TerminalCall(x.State)) ??
+                calls.FirstOrDefault(x => x.State == "checking" && x.CallId != call.CallId) ??
+                throw new InvalidOperationException("Локальная очередь звонков заполнена");
+            calls = calls.Where(x => x.CallId != remove.CallId).ToArray();
+        }
+        return state with { PendingCalls = calls };
+    }
+
+    static void ValidateCalls(MessagingState state)
+    {
+        var calls = Calls(state);
+        if (calls.Length > 8 || calls.Select(x => x.CallId)
+            .Distinct(StringComparer.Ordinal).Count() != calls.Length)
+            throw new CryptographicException("Некорректное состояние звонков");
+        foreach (var call in calls)
+        {
+            // 9007199254740991 is 2^53-1, the largest integer a JSON number holds exactly, so the
+            // epoch stays exact across serialization.
+            if (call is null || call.Version != 1 || !CallState(call.State) ||
+                call.CreatedAt <= 0 || call.Epoch > 9007199254740991UL ||
+                call.PendingAction is not null and not ("create" or "cancel_create" or "end" or "reject"))
+                throw new CryptographicException("Некорректное состояние звонков");
+            RequireId(call.CallId); RequireId(call.ConversationId); RequireId(call.CallerDeviceId);
+            RequireId(call.CalleeDeviceId); RequireId(call.InviteMessageId); RequireId(call.EndMessageId);
+            // Every call must join two different devices in a chat that has an MLS conversation.
+            if (call.CallerDeviceId == call.CalleeDeviceId ||
+                !state.Chats.Any(x => x.ConversationId == call.ConversationId && x.Conversation != null))
+                throw new CryptographicException("Звонок не связан с перепиской");
+        }
+    }
+
+    void RequireCalls(Snapshot snapshot)
+    {
+        RequireMessaging(snapshot);
+        if (!MlsNativeClient.SupportsSecretExport)
+            throw new InvalidOperationException("Защищённые звонки недоступны. Обновите приложение SELSAREX.");
+    }
+
+    MessagingChat CallChat(Snapshot snapshot, string cid)
+    {
+        RequireCalls(snapshot);
+        var chat = Prepared(snapshot).Chats.SingleOrDefault(x => x.ConversationId == cid)
+            ?? throw new InvalidOperationException("Сначала подтвердите ключи собеседника");
+        if (chat.State != "ready" || chat.Conversation is null)
+            throw new InvalidOperationException("Сначала подтвердите ключи собеседника");
+        ValidateOwn(snapshot, Prepared(snapshot).OwnDevice);
+        if (VerifiedFingerprint(chat.Peer) != chat.Fingerprint)
+            throw new CryptographicException("Ключ собеседника изменился");
+        return chat;
+    }
+
+    /// <summary>
+    /// Binds exported call secrets to the conversation, call, both devices and the epoch. Lines are
+    /// separated by newlines and the epoch is formatted culture-invariant, so both sides build
+    /// identical bytes.
+    /// </summary>
+    static byte[] CallExporterContext(PendingCall call) => Encoding.UTF8.GetBytes(
+        "SELSAREX_RTC_CONTEXT_V1\n" + call.ConversationId + "\n" + call.CallId + "\n" +
+        call.CallerDeviceId + "\n" + call.CalleeDeviceId + "\n" +
+        call.Epoch.ToString(CultureInfo.InvariantCulture));
+
+    static bool SameMlsIdentity(MlsPublicIdentity a, MlsPublicIdentity b) =>
+        a.Credential.AsSpan().SequenceEqual(b.Credential) &&
+        a.SignatureKey.AsSpan().SequenceEqual(b.SignatureKey);
+
+    static MlsGroupStatus VerifyCallGroup(MlsNativeClient native, MessagingState state,
+        MessagingChat chat, ulong? epoch = null)
+    {
+        var group = native.GetStatus(Decode(chat.Conversation!.GroupId));
+        var own = NativeIdentity(state.OwnDevice);
+        var peer = NativeIdentity(chat.Peer);
+        // The group must be active and hold exactly this device and the peer, each once, and match
+        // the expected epoch when one is given.
+        if (!group.Active || group.Members.Count != 2 ||
+            group.Members.Count(x => SameMlsIdentity(x, own)) != 1 ||
+            group.Members.Count(x => SameMlsIdentity(x, peer)) != 1 ||
+            group.Epoch > 9007199254740991UL || epoch is { } value && group.Epoch != value)
+            throw new CryptographicException("Состав или эпоха шифрования звонка изменились");
+        return group;
+    }
+
+    static void ValidateCallInfo(PendingCall call, CallInfo? info)
+    {
+        // Server call info must echo the local call. Ring and total lifetimes are fixed at 60 s
+        // and 7200 s from creation; creation may lie up to 300 s in the future to allow for clock
+        // skew.
+        if (info is null || info.CallId != call.CallId ||
+            info.ConversationId != call.ConversationId ||
+            info.CallerDeviceId != call.CallerDeviceId ||
+            info.CalleeDeviceId != call.CalleeDeviceId || info.Video != call.Video ||
+            info.State is not ("ringing" or "expired" or "revoked" or "accepted" or
+                "rejected" or "ended" or "missed") || info.CreatedAt <= 0 ||
+            info.CreatedAt > MessagingNow + 300 ||
+            info.RingExpiresAt != info.CreatedAt + 60 ||
+            info.ExpiresAt != info.CreatedAt + 7200 ||
+            info.State == "accepted" && (info.AcceptedAt is null || info.AcceptedAt < info.CreatedAt))
+            throw new CryptographicException("Сервер изменил контекст звонка");
+    }
+
+    static JsonElement InvitePayload(PendingCall call, CallInfo info) =>
+        JsonSerializer.SerializeToElement(new CallInviteWire(1, call.CallId,
+            call.ConversationId, call.CallerDeviceId, call.CalleeDeviceId, call.Video,
+            call.Epoch, info.CreatedAt, info.RingExpiresAt), ContentJson);
+
+    static JsonElement EndPayload(PendingCall call, string reason) =>
+        JsonSerializer.SerializeToElement(new CallEndWire(1, call.CallId,
+            call.ConversationId, call.CallerDeviceId, call.CalleeDeviceId, call.Epoch,
+            reason), ContentJson);
+
+    CallView CallProjection(MessagingState state, PendingCall call)
+    {
+        bool hasMedia;
+        lock (callSync) hasMedia = rtcMediaIds.Contains(call.CallId);
+        return new CallView(call.CallId, call.ConversationId, state.Chats.Single(
+            x => x.ConversationId == call.ConversationId).Peer.Binding.Username,
+            call.Video, call.State, call.CalleeDeviceId == state.OwnDevice.Binding.DeviceId,
+            hasMedia, call.Info?.RingExpiresAt ?? call.CreatedAt + 60,
+            call.Info?.ExpiresAt ?? call.CreatedAt + 7200);
+    }
+
+    public IReadOnlyList<CallView> ListCalls()
+    {
+        lock (stateSync)
+        {
+            var current = Capture(requireDraft: false);
+            RequireCalls(current);
+            var state = Prepared(current);
+            return Calls(state).Select(x => CallProjection(state, x)).ToArray();
+        }
+    }
+
+    /// <summary>
+    /// Records that this process is actively driving the call, and prunes intents for calls that
+    /// are no longer active.
+    /// </summary>
+    void MarkCallIntent(Snapshot snapshot, string id)
+    {
+        lock (stateSync)
+        {
+            CheckSnapshot(snapshot, false);
+            lock (callSync)
+            {
+                var active = Calls(Prepared(snapshot)).Where(x => !TerminalCall(x.State))
+                    .Select(x => x.CallId).ToHashSet(StringComparer.Ordinal);
+                callIntents.RemoveWhere(x => !active.Contains(x));
+                callIntents.Add(id);
+            }
+        }
+    }
+
+    /// <summary>
+    /// Non-terminal calls without an intent in this process are marked "ending", but only outgoing
+    /// ones or accepted ones. An unfinished create becomes cancel_create, so the server never keeps
+    /// a call this process has abandoned.
+    /// </summary>
+    Snapshot ReconcileAbandonedCalls(Snapshot snapshot)
+    {
+        var state = Prepared(snapshot);
+        string[] intents;
+        lock (callSync) intents = [.. callIntents];
+        var changed = false;
+        foreach (var call in Calls(state))
+        {
+            var ended = TerminalCall(call.State) ||
+                call.PendingAction is "end" or "reject" or "cancel_create";
+            if (!ended && !intents.Contains(call.CallId, StringComparer.Ordinal) &&
+                (call.CallerDeviceId == state.OwnDevice.Binding.DeviceId || call.State == "accepted"))
+            {
+                state = PutCall(state, call with
+                {
+                    State = "ending",
+                    PendingAction = call.PendingAction == "create" ? "cancel_create" : "end"
+                });
+                changed = true;
+            }
+        }
+        return changed ? CommitMessaging(snapshot, state) : snapshot;
+    }
+
+    public async Task<CallView> StartCall(string conversationId, bool video = false,
+        CancellationToken ct = default)
+    {
+        RequireId(conversationId);
+        using var mediaPriority = PrepareCallAttachmentPriority(ct);
+        using var budget = MessagingTimeout(ct);
+        await gate.WaitAsync(budget.Token);
+        try
+        {
+            var snapshot = Capture(false);
+            var chat = CallChat(snapshot, conversationId);
+            var state = Prepared(snapshot);
+            // Only one non-terminal call may exist. Calling again with the same chat, direction
+            // and media joins the existing outgoing call rather than failing.
+            var call = Calls(state).FirstOrDefault(x => !TerminalCall(x.State));
+            if (call is not null && (call.ConversationId != conversationId ||
+                call.CallerDeviceId != state.OwnDevice.Binding.DeviceId ||
+                call.Video != video)) throw new InvalidOperationException("Другой звонок уже выполняется");
+            if (call is null)
+            {
+                using var native = MlsNativeClient.Import(state.NativeSnapshot);
+                var group = VerifyCallGroup(native, state, chat);
+                // The invite and end message ids are chosen now and persisted, so that retries
+                // reuse the same ids.
+                call = new PendingCall(1, MessagingId(), conversationId, state.OwnDevice.Binding.DeviceId,
+                    chat.Peer.Binding.DeviceId, video, group.Epoch, "creating",
+                    MessagingId(), MessagingId(), MessagingNow, null, "create", false, false);
+                snapshot = CommitMessaging(snapshot, PutCall(state, call));
+            }
+            // The intent is marked before the action runs, so that reconciliation during the
+            // action does not end this call.
+            MarkCallIntent(snapshot, call.CallId);
+            snapshot = await CompleteCallAction(snapshot, call, budget.Token);
+            CheckSnapshot(snapshot, false);
+            var final = Prepared(snapshot);
+            return CallProjection(final, Calls(final).Single(x => x.CallId == call.CallId));
+        }
+        finally { gate.Release(); }
+    }
+}
