@@ -3,6 +3,8 @@ namespace Selsarex.Messenger.Crypto;
 /// <summary>Ошибка MLS с кодом Rust.</summary>
 public sealed class MlsException : Exception
 {
+    public MlsException(MlsErrorCode code) : base($"Ошибка MLS: {code}.") => Code = code;
+
     /// <summary>Код ошибки.</summary>
     public MlsErrorCode Code { get; }
 }
@@ -190,7 +192,7 @@ public sealed class MlsReceivedMessage : IDisposable
 {
     private byte[]? plaintext;
 
-    internal MlsReceivedMessage(MlsReceiveKind kind, byte[] sender, byte[] ownedPlaintext)
+    internal MlsReceivedMessage(MlsReceiveKind kind, byte[]? sender, byte[]? ownedPlaintext)
     {
         Kind = kind;
         SenderCredential = sender;
@@ -198,7 +200,7 @@ public sealed class MlsReceivedMessage : IDisposable
     }
 
     public MlsReceiveKind Kind { get; }
-    public byte[] SenderCredential { get; }
+    public byte[]? SenderCredential { get; }
 
     /// <summary>
     /// JsonIgnore keeps the plaintext out of any serialized form of this message, while Kind and

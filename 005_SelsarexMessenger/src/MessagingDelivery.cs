@@ -13,6 +13,12 @@ public sealed record AckInboxRequest(IReadOnlyList<string> Ids);
 
 public sealed record InboxAckResult(int Acknowledged);
 
+/// <summary>Signed link between a device's auth key and its MLS credential and signature key (MlsBindingProof).</summary>
+public sealed record MlsDeviceBinding(int Version, string UserId, string Username, string DeviceId, string Credential, string SignatureKey, string Signature);
+
+/// <summary>A device as the directory lists it: the Base64 SPKI of its P-256 auth key and its MLS binding.</summary>
+public sealed record DirectoryDevice(string PublicKey, MlsDeviceBinding Binding);
+
 public static class MlsBindingProof
 {
     public static byte[] CredentialBytes(string userId, string deviceId)
@@ -214,5 +220,8 @@ internal static class MessagingProofFormat
 }
 
 public sealed record MessagingSyncBatch(InboxBatch Inbox, ErasureBatch Erasures, KeyPackagePoolStatus KeyPackages);
+
+/// <summary>The server's count of this device's unclaimed key packages and the pool size it asks for.</summary>
+public sealed record KeyPackagePoolStatus(int Available, int Target);
 
 public sealed record RichMediaItem(string Id, string Label, string Asset, string? PreviewAsset = null);
