@@ -23,3 +23,21 @@ internal struct WaveHeader {
     internal nint Next;
     internal nuint Reserved;
 }
+
+/// <summary>
+/// Native WAVEFORMATEX (18 bytes) for plain PCM.
+/// </summary>
+[StructLayout(LayoutKind.Sequential, Pack = 2)]
+internal struct WaveFormat {
+    internal ushort FormatTag, Channels; internal uint SamplesPerSec, AvgBytesPerSec; internal ushort BlockAlign, BitsPerSample, Size;
+    internal static WaveFormat From(PcmFormat f) => new() { FormatTag = 1, Channels = (ushort)f.Channels, SamplesPerSec = (uint)f.SampleRate, AvgBytesPerSec = (uint)f.BytesPerSecond, BlockAlign = (ushort)f.BlockAlign, BitsPerSample = (ushort)f.BitsPerSample };
+}
+
+/// <summary>
+/// One open device: Capture picks waveIn over waveOut, Handle is zero while closed and Notification
+/// is the event the driver signals for every returned buffer.
+/// </summary>
+internal sealed class WaveEndpoint(bool capture) {
+    internal readonly bool Capture = capture; internal nint Handle; internal readonly AutoResetEvent Notification = new(false); internal readonly List<WaveBuffer> Buffers = new();
+    internal void FreeAfterClose() { foreach (var b in Buffers) b.FreeAfterClose(); Notification.Dispose(); }
+}
