@@ -5,7 +5,7 @@ using System.Buffers.Binary;
 namespace Selsarex.Messenger.Client;
 
 /// <summary>Пользовательская настройка локальной автоблокировки.</summary>
-public sealed record AutoLockSettings(int TimeoutSeconds = DefaultTimeoutSeconds)
+public sealed record AutoLockSettings(int TimeoutSeconds = AutoLockSettings.DefaultTimeoutSeconds)
 {
     public const int DefaultTimeoutSeconds=300;
     public static IReadOnlyList<int> AllowedTimeoutSeconds{get;}=Array.AsReadOnly<int>([0,60,300,900,1800,3600,-1]);

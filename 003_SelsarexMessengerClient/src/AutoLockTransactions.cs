@@ -2,7 +2,7 @@ using System.Diagnostics;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using Selsarex.Updates;
+using Selsarex.Messenger.Updates;
 
 namespace Selsarex.Messenger.Client;
 

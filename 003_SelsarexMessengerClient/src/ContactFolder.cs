@@ -1,7 +1,7 @@
 using System.Collections.Concurrent;
 using System.Collections.Frozen;
 using System.Text.Json;
-using Selsarex.Crypto;
+using Selsarex.Messenger.Crypto;
 
 namespace Selsarex.Messenger.Client;
 

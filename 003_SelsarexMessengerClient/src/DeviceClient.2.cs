@@ -11,8 +11,8 @@ using System.IO;
 using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
 using Selsarex.Messenger.FileCrypto;
-using Selsarex.Messenger.Messaging;
-using Selsarex.Messenger.Protocol;
+using Selsarex.Messenger;
+using Selsarex.Messenger;
 using Microsoft.Win32.SafeHandles;
 
 namespace Selsarex.Messenger.Client;

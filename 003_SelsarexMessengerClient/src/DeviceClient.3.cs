@@ -8,8 +8,8 @@ using System.Text;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using Selsarex.Messenger.Crypto;
-using Selsarex.Protocol;
-using Selsarex.Updates;
+using Selsarex.Messenger;
+using Selsarex.Messenger.Updates;
 
 namespace Selsarex.Messenger.Client;
 

@@ -5,9 +5,9 @@ using System.Net.Http.Json;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
-using Selsarex.Crypto;
-using Selsarex.FileCrypto;
-using Selsarex.Updates;
+using Selsarex.Messenger.Crypto;
+using Selsarex.Messenger.FileCrypto;
+using Selsarex.Messenger.Updates;
 
 namespace Selsarex.Messenger.Client;
 
@@ -210,38 +210,17 @@ public sealed partial class DeviceClient : IDisposable
     async Task<JsonElement> RequestSnapshot(Snapshot snapshot, string method, string path, object? body = null,
         bool authenticated = false, bool allowLocked = false, CancellationToken ct = default)
     {
-        HttpResponseMessage response;
-        using var request = new HttpRequestMessage(new HttpMethod(method), path);
-        if (authenticated)
+        if (authenticated && snapshot.Identity.DeviceId is null)
+            throw new InvalidOperationException("Сначала выполните подключение устройства.");
+        try
         {
-            if (snapshot.Identity.AccessToken is null || snapshot.Identity.DeviceId is null)
-                throw new InvalidOperationException("Сначала выполните подключение устройства.");
-            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", snapshot.Identity.AccessToken);
+            return await RequestAsync(snapshot, method, path, body, authenticated, ct, allowLocked).ConfigureAwait(false);
         }
-        if (body is not null) request.Content = JsonContent.Create(body, options: json);
-        // The erasure token is linked in so that EraseLocal or Dispose aborts requests already in
-        // flight.
-        using (var linked = CancellationTokenSource.CreateLinkedTokenSource(ct, erasure.Token))
+        catch (ApiFailure failure) when (authenticated && failure.Code == "UNAUTHORIZED")
         {
-            response = await http.SendAsync(request, linked.Token).ConfigureAwait(false);
-        }
-        using (response)
-        {
-            // The snapshot is checked again after the response arrives, because the device may
-            // have been locked, erased or changed while the request was in flight; the response is
-            // then discarded.
-            CheckSnapshot(snapshot, allowLocked);
-            using var document = await JsonDocument.ParseAsync(await response.Content.ReadAsStreamAsync(ct).ConfigureAwait(false), cancellationToken: ct).ConfigureAwait(false);
-            if (!response.IsSuccessStatusCode)
-            {
-                if (authenticated && response.StatusCode == HttpStatusCode.Unauthorized)
-                    Commit(snapshot, snapshot.Identity with { AccessToken = null, SessionExpiresAt = null });
-                throw new IOException(document.RootElement.TryGetProperty("error", out var err) ? err.GetString()! : "operation_failed");
-            }
-            // Checked a second time after parsing, since reading the body is another await during
-            // which local state can change.
-            CheckSnapshot(snapshot, allowLocked);
-            return document.RootElement.Clone();
+            // A refused token is cleared, so the next action asks for a new login.
+            Commit(snapshot, snapshot.Identity with { AccessToken = null, SessionExpiresAt = null });
+            throw;
         }
     }
 
@@ -582,7 +561,7 @@ public sealed partial class DeviceClient : IDisposable
                 // fails; the vault is deleted under the same lock.
                 locked = true; erased = true; generation++;
                 visibility++;
-                identity = new(string.Empty);
+                identity = new(string.Empty, null, null, null);
                 vault.Delete();
             }
         }
@@ -604,7 +583,7 @@ public sealed partial class DeviceClient : IDisposable
             locked = true;
             generation++;
             visibility++;
-            identity = new(string.Empty);
+            identity = new(string.Empty, null, null, null);
         }
         CancelMessagingWait(true);
         waitHttp.Dispose();

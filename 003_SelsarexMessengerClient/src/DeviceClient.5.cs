@@ -8,12 +8,12 @@ using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text;
 using System.Text.Unicode;
-using Selsarex.FileCrypto;
-using Selsarex.Protocol;
-using Selsarex.Protocol.Messaging;
-using Selsarex.Crypto;
-using Selsarex.Secure;
-using Selsarex.Updates;
+using Selsarex.Messenger.FileCrypto;
+using Selsarex.Messenger;
+using Selsarex.Messenger;
+using Selsarex.Messenger.Crypto;
+using Selsarex.Messenger;
+using Selsarex.Messenger.Updates;
 
 namespace Selsarex.Messenger.Client;
 

@@ -3,10 +3,10 @@ using System.Net.Http.Json;
 using System.Runtime.ExceptionServices;
 using System.Security.Cryptography;
 using System.Text.Json;
-using FileEncryption;
-using Selsarex.Crypto;
-using Selsarex.Updates;
-using Selsarex.Protocol;
+using Selsarex.Messenger.FileCrypto;
+using Selsarex.Messenger.Crypto;
+using Selsarex.Messenger.Updates;
+using Selsarex.Messenger;
 
 namespace Selsarex.Messenger.Client;
 public sealed partial class DeviceClient : IDisposable

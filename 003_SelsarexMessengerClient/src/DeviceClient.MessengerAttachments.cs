@@ -35,7 +35,7 @@ public sealed partial class DeviceClient
         await gate.WaitAsync(ct);
         try
         {
-            anchor = Capture(requireDraft: false);
+            anchor = Capture(allowLocked: false);
             ValidateAttachmentIdentity(anchor, conversationId);
             // The limit is checked before encryption to fail fast, and checked again after it
             // because another send may have filled the queue while this one was encrypting.
@@ -73,7 +73,7 @@ public sealed partial class DeviceClient
                 // The snapshot may have changed during encryption without the gate held, so the
                 // guard and capture are repeated before committing.
                 AttachmentGuard(anchor, conversationId);
-                var current = Capture(requireDraft: false);
+                var current = Capture(allowLocked: false);
                 var state = Prepared(current);
                 if (Transfers(state).Length >= 4)
                     throw new InvalidOperationException("Очередь файлов заполнена");
@@ -127,7 +127,7 @@ public sealed partial class DeviceClient
         PendingAttachmentTransfer transfer;
         try
         {
-            anchor = Capture(requireDraft: false);
+            anchor = Capture(allowLocked: false);
             RequireMessaging(anchor);
             var state = Prepared(anchor);
             var existing = Transfers(state).SingleOrDefault(x => x.TransferId == transferId);
@@ -329,7 +329,7 @@ public sealed partial class DeviceClient
         {
             var local = await DecryptMessageToFile(messageId, clear, progress, ct);
             AttachmentGuard(local.Session, local.Conversation);
-            return await destination(local.Message.FileName!, clear,
+            return await ExportToDestination(destination, local.Message.FileName!, clear,
                 local.Message.ContentLength!.Value, local.Message.ContentSha256!,
                 encrypted, progress, ct);
         }

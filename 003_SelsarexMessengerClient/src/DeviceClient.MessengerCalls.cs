@@ -98,7 +98,7 @@ public sealed partial class DeviceClient
     static MlsGroupStatus VerifyCallGroup(MlsNativeClient native, MessagingState state,
         MessagingChat chat, ulong? epoch = null)
     {
-        var group = native.GetStatus(Decode(chat.Conversation!.GroupId));
+        var group = native.GetStatus(Decode(chat.Conversation!.GroupId, 255));
         var own = NativeIdentity(state.OwnDevice);
         var peer = NativeIdentity(chat.Peer);
         // The group must be active and hold exactly this device and the peer, each once, and match
@@ -154,7 +154,7 @@ public sealed partial class DeviceClient
     {
         lock (stateSync)
         {
-            var current = Capture(requireDraft: false);
+            var current = Capture(allowLocked: false);
             RequireCalls(current);
             var state = Prepared(current);
             return Calls(state).Select(x => CallProjection(state, x)).ToArray();

@@ -2,8 +2,8 @@ using System.Buffers.Binary;
 using System.Runtime.ExceptionServices;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using FileEncryption;
-using Selsarex.Crypto;
+using Selsarex.Messenger.FileCrypto;
+using Selsarex.Messenger.Crypto;
 
 namespace Selsarex.Messenger.Client;
 

@@ -6,8 +6,8 @@ using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using Selsarex.Messenger.Crypto;
-using Selsarex.Messenger.Protocol;
-using Selsarex.Updates;
+using Selsarex.Messenger;
+using Selsarex.Messenger.Updates;
 
 namespace Selsarex.Messenger.Client;
 

@@ -1,9 +1,9 @@
 using System.Buffers.Binary;
 using System.Text.Json;
-using Selsarex.Crypto;
-using Selsarex.FileCrypto;
-using Selsarex.Protocol;
-using Selsarex.Updates;
+using Selsarex.Messenger.Crypto;
+using Selsarex.Messenger.FileCrypto;
+using Selsarex.Messenger;
+using Selsarex.Messenger.Updates;
 
 namespace Selsarex.Messenger.Client;
 

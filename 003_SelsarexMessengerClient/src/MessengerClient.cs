@@ -2,10 +2,10 @@ using System.Net.Http.Json;
 using System.Security.Cryptography;
 using System.Security.Principal;
 using System.Text.Json;
-using Selsarex.Crypto;
-using Selsarex.FileCrypto;
-using Selsarex.Messenger.Protocol;
-using Selsarex.Updates;
+using Selsarex.Messenger.Crypto;
+using Selsarex.Messenger.FileCrypto;
+using Selsarex.Messenger;
+using Selsarex.Messenger.Updates;
 
 namespace Selsarex.Messenger.Client;
 

@@ -54,7 +54,7 @@ public sealed class NativeBridge(DeviceClient client, bool ownerMode, IUpdateAct
                 "localMessages" => DenyNativeOwner(() => client.LocalMessages(Text("conversationId"))),
                 "lookupContact" => await DenyNativeOwner(() => client.LookupPreview(Text("username"), ct)),
                 "startConversation" => await DenyNativeOwner(() => client.StartConversation(Text("username"), Text("fingerprint"), ct)),
-                "confirmContact" => await DenyNativeOwner(() => client.ConfirmIncomingConversation(Text("conversationId"), Text("fingerprint"), ct)),
+                "confirmContact" => await DenyNativeOwner(() => client.AcceptInvitationAsync(Text("conversationId"), Text("fingerprint"), ct)),
                 "sendText" => await DenyNativeOwner(() => client.SendText(Text("conversationId"), Text("text"), ct)),
                 "messageActionCapabilities" => DenyNativeOwner(() => client.MessageActionCapabilities(false)),
                 "sendReply" => await DenyNativeOwner(() => client.SendReply(Text("conversationId"), Text("targetMessageId"), Text("text"), request.Payload.TryGetProperty("quote", out var replyQuote) && replyQuote.ValueKind is not JsonValueKind.Null ? replyQuote.GetString() : null, ct)),
@@ -84,22 +84,21 @@ public sealed class NativeBridge(DeviceClient client, bool ownerMode, IUpdateAct
                     // Only a literal true turns call sync on; false, a missing key or any other
                     // type skips it, and calls comes back as null.
                     var syncCalls = request.Payload.TryGetProperty("includeCalls", out var includeCalls) && includeCalls.ValueKind == JsonValueKind.True;
-                    // Uses local call data only, unlike the syncCalls action, which refreshes from
-                    // the server.
-                    var calls = syncCalls ? await client.SyncCalls(ct, refreshRemote: false) : null;
+                    // The inbox was just synced, so the call sync skips its own inbox pass.
+                    var calls = syncCalls ? await client.SyncCalls(ct, syncInbox: false) : null;
                     return new { received = r.Received, pendingContacts = r.PendingContacts, pendingSend = r.PendingSend, skippedUnsupported = r.SkippedUnsupported, changed = r.Changed || client.DataRevision != before, calls };
                 }),
                 "listCalls" => DenyNativeOwner(() => client.ListCalls()),
-                "syncCalls" => await DenyNativeOwner(() => client.SyncCalls(ct, refreshRemote: true)),
+                "syncCalls" => await DenyNativeOwner(() => client.SyncCalls(ct, syncInbox: true)),
                 "startCall" => await DenyNativeOwner(() => client.StartCall(Text("conversationId"), request.Payload.GetProperty("video").GetBoolean(), ct)),
                 "acceptCall" => await DenyNativeOwner(() => client.AcceptCall(Text("callId"), ct)),
                 "rejectCall" => await DenyNativeOwner(() => client.RejectCall(Text("callId"), ct)),
                 "endCall" => await DenyNativeOwner(() => client.EndCall(Text("callId"), ct)),
                 "alarmStatus" => DenyNativeOwner(() => new { chats = client.ListAlarmChats() }),
                 "setAlarmChats" => DenyNativeOwner(() => { client.SetAlarmChats(request.Payload.GetProperty("conversationIds").EnumerateArray().Select(x => x.GetString() ?? "").ToArray()); return new { chats = client.ListAlarmChats() }; }),
-                "enroll" => ownerMode ? throw new InvalidOperationException("Владелец подключает устройство отдельным подтверждением.") : await Action(async () => { await client.Enroll(request.Payload.GetProperty("username").GetString() ?? "", request.Payload.GetProperty("invite").GetString() ?? "", ct); return client.LocalState(allowLogin: true); }),
-                "login" => await Action(async () => { await client.Login(ct); return client.LocalState(allowLogin: true); }),
-                "recoverDevice" => await Action(async () => { await client.RecoverDevice(ct); return client.LocalState(allowLogin: true); }),
+                "enroll" => ownerMode ? throw new InvalidOperationException("Владелец подключает устройство отдельным подтверждением.") : await Action(async () => { await client.Enroll(request.Payload.GetProperty("username").GetString() ?? "", request.Payload.GetProperty("invite").GetString() ?? "", ct); return client.LocalState(connected: true); }),
+                "login" => await Action(async () => { await client.Login(ct); return client.LocalState(connected: true); }),
+                "recoverDevice" => await Action(async () => { await client.RecoverDevice(ct); return client.LocalState(connected: true); }),
                 "lock" => Action(() => { client.Lock(); return new { ok = true }; }),
                 "unlock" => throw new InvalidOperationException("Введите пароль в локальном окне приложения."),
                 "logout" => await Action(async () => { await client.Logout(ct); return new { ok = true }; }),
@@ -124,7 +123,7 @@ public sealed class NativeBridge(DeviceClient client, bool ownerMode, IUpdateAct
                 // ready still answers with ok true and a minimal locked state so the interface can
                 // show the lock screen instead of an error.
                 if (request.Action == "ready")
-                    return new(request.Id, true, new { owner = ownerMode, version = ProductReleaseInfo.DisplayVersion, state = new { locked = true } });
+                    return new(request.Id, true, new { owner = ownerMode, version = ProductReleaseInfo.DisplayVersion, state = new { locked = true } }, null);
                 return new(request.Id, false, null, "Приложение заблокировано.");
             }
             // Visibility goes back only with UI-gated replies; immediate ones carry null.
@@ -152,35 +151,6 @@ public sealed class NativeBridge(DeviceClient client, bool ownerMode, IUpdateAct
         // A missing property throws KeyNotFoundException and a non-string throws
         // InvalidOperationException; a JSON null becomes "".
         string Text(string name) => request!.Payload.GetProperty(name).GetString() ?? "";
-        // Plain pass-through wrappers with no mode check, used by actions allowed in both modes.
-        Task<T> Action<T>(Func<Task<T>> action) => action();
-        T Action<T>(Func<T> action) => action();
-        // Owner actions throw unless the bridge runs in owner mode.
-        Task<T> OwnerAction<T>(Func<Task<T>> action)
-        {
-            if (!ownerMode)
-                throw new InvalidOperationException("Откройте SELSAREX Owner");
-            return action();
-        }
-        T OwnerAction<T>(Func<T> action)
-        {
-            if (!ownerMode)
-                throw new InvalidOperationException("Откройте SELSAREX Owner");
-            return action();
-        }
-        // The reverse of OwnerAction: messaging actions are refused in owner mode.
-        Task<T> DenyNativeOwner<T>(Func<Task<T>> action)
-        {
-            if (ownerMode)
-                throw new InvalidOperationException("Откройте SELSAREX для переписки.");
-            return action();
-        }
-        T DenyNativeOwner<T>(Func<T> action)
-        {
-            if (ownerMode)
-                throw new InvalidOperationException("Откройте SELSAREX для переписки.");
-            return action();
-        }
         // Uses the visibility captured at the start of Handle, not a fresh one.
         void RequireUnlockedUi()
         {
@@ -210,5 +180,35 @@ public sealed class NativeBridge(DeviceClient client, bool ownerMode, IUpdateAct
                 request.Payload.GetProperty("autoInstall").GetBoolean(),
                 request.Payload.GetProperty("allowMeteredDownload").GetBoolean()), ct);
         }
+    }
+
+    // Plain pass-through wrappers with no mode check, used by actions allowed in both modes.
+    private static Task<T> Action<T>(Func<Task<T>> action) => action();
+    private static T Action<T>(Func<T> action) => action();
+    // Owner actions throw unless the bridge runs in owner mode.
+    private Task<T> OwnerAction<T>(Func<Task<T>> action)
+    {
+        if (!ownerMode)
+            throw new InvalidOperationException("Откройте SELSAREX Owner");
+        return action();
+    }
+    private T OwnerAction<T>(Func<T> action)
+    {
+        if (!ownerMode)
+            throw new InvalidOperationException("Откройте SELSAREX Owner");
+        return action();
+    }
+    // The reverse of OwnerAction: messaging actions are refused in owner mode.
+    private Task<T> DenyNativeOwner<T>(Func<Task<T>> action)
+    {
+        if (ownerMode)
+            throw new InvalidOperationException("Откройте SELSAREX для переписки.");
+        return action();
+    }
+    private T DenyNativeOwner<T>(Func<T> action)
+    {
+        if (ownerMode)
+            throw new InvalidOperationException("Откройте SELSAREX для переписки.");
+        return action();
     }
 }

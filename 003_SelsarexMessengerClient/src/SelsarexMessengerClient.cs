@@ -9,10 +9,10 @@ using System.Net.WebSockets;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using Selsarex.Crypto;
-using Selsarex.FileCrypto;
-using Selsarex.Protocol;
-using Selsarex.Updates;
+using Selsarex.Messenger.Crypto;
+using Selsarex.Messenger.FileCrypto;
+using Selsarex.Messenger;
+using Selsarex.Messenger.Updates;
 
 namespace Selsarex.Messenger.Client;
 

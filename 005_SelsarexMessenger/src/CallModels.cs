@@ -3,6 +3,12 @@ namespace Selsarex.Messenger;
 // Host-to-Selsarex-messaging-desktop request for one native 1:1 call.
 public sealed record CreateCallRequest(string CallId, string ConversationId, bool Video);
 
+// MLS content that invites the peer device to a call.
+public sealed record CallInviteWire(int Version, string CallId, string ConversationId, string CallerDeviceId, string CalleeDeviceId, bool Video, ulong Epoch, long CreatedAt, long RingExpiresAt);
+
+// MLS content that tells the peer device a call ended.
+public sealed record CallEndWire(int Version, string CallId, string ConversationId, string CallerDeviceId, string CalleeDeviceId, ulong Epoch, string Reason);
+
 // State of one call between a caller device and a callee device.
 public sealed record CallInfo(
     string CallId,
