@@ -200,7 +200,7 @@ public sealed class UpdateManager:IUpdateActions,IDisposable{
   var root=Path.GetFullPath(privateDirectory);
   // The path must sit directly in the private directory and match a fixed name pattern, so only a
   // file named from a manifest hash can be opened.
-  Require(Path.GetDirectoryName(path)==root&&Regex.IsMatch(Path.GetFileName(path),@"\Apravda-update-[0-9a-f]{32}\.(exe|apk)\z"),"UPDATE_PATH_INVALID");
+  Require(Path.GetDirectoryName(path)==root&&Regex.IsMatch(Path.GetFileName(path),@"\Aselsarex-update-[0-9a-f]{32}\.(exe|apk)\z"),"UPDATE_PATH_INVALID");
   // Reparse points in the file or any parent directory are rejected before opening, so the hash is
   // checked on the real file and not on a link target.
   NoLinks(path);FileStream stream=new(path,FileMode.Open,FileAccess.Read,FileShare.Read,65536,FileOptions.SequentialScan|FileOptions.Asynchronous);

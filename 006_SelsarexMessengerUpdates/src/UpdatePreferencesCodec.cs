@@ -35,4 +35,17 @@ public static class UpdatePreferencesCodec
                 value.AllowMeteredDownload
             });
     }
+
+    public static UpdatePreferences Decode(UpdateProfile profile, byte[] bytes)
+    {
+        if (bytes.Length > MaximumBytes)
+            throw new UpdateFailure("UPDATE_PREFERENCES_INVALID");
+        var value = JsonSerializer.Deserialize<UpdatePreferences>(bytes)
+            ?? throw new UpdateFailure("UPDATE_PREFERENCES_INVALID");
+        // Only the exact bytes this profile would write are accepted, so preferences saved under
+        // another product, channel or key never carry over.
+        if (!Encode(profile, value).AsSpan().SequenceEqual(bytes))
+            throw new UpdateFailure("UPDATE_PREFERENCES_INVALID");
+        return value;
+    }
 }
