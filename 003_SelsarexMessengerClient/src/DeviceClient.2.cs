@@ -476,7 +476,7 @@ public sealed partial class DeviceClient : IDisposable
             // left untouched.
             if (!System.Text.RegularExpressions.Regex.IsMatch(
                     name,
-                    "\\A[0-9a-f]{32}\\.(cipher|download|verified)\\z",
+                    "\\A[0-9a-f]{32}\\.(cipher|download|verified|clear|export)\\z",
                     System.Text.RegularExpressions.RegexOptions.CultureInvariant) &&
                 !System.Text.RegularExpressions.Regex.IsMatch(
                     name,
