@@ -1437,7 +1437,7 @@ internal class Program : System.Windows.Application
                     // before the purge, so the finally knows it must cancel or lock.
                     ticket = client!.CaptureAlarmTicket();
                     purgeStarted = true;
-                    var purged = await client.CompleteAlarmPurge(ticket, lease.Token, HidePrivacyViewAsync);
+                    var purged = await client.PurgeForAlarmAsync(ticket, HidePrivacyViewAsync, lease.Token);
                     return new { locked = purged.Locked,
                         status = purged.Locked ? "deleted" : "cancelled",
                         removedChats = purged.RemovedChats, remotePending = purged.RemotePending };

@@ -571,6 +571,7 @@ public sealed partial class DeviceClient : IDisposable
             CancelAttachmentOperations();
             CancelCallMedia();
             erasure.Cancel();
+            PurgeAllAttachmentParts();
         }
     }
     public void Dispose()
