@@ -72,6 +72,7 @@ public sealed partial class DeviceClient : IDisposable
 
     private async Task<Snapshot> CompleteCallAction(Snapshot snapshot, PendingCall call, CancellationToken ct)
     {
+        if (call.PendingAction is "create" or "cancel_create") return await CompleteCallCreate(snapshot, call, ct);
         // Only the three known pending actions map to a server endpoint; any other value in a
         // stored row is treated as corrupt data and throws.
         var endpoint = call.PendingAction == "accept" ? $"calls/{call.CallId}/accept" :
@@ -86,8 +87,8 @@ public sealed partial class DeviceClient : IDisposable
         // A non-terminal server state after accept, reject or end is recorded as "accepted"; a
         // terminal state is copied as-is. Either way the pending action is cleared so the next
         // sync won't resend it.
-        snapshot = CommitMessaging(snapshot, PutCall(Prepared(snapshot),
-            call with { State = TerminalCall(current.State) ? current.State : "accepted", PendingAction = null, Info = current }), null);
+        var done = call with { State = TerminalCall(current.State) ? current.State : "accepted", PendingAction = null, Info = current };
+        snapshot = call.PendingAction == "accept" ? CommitMessaging(snapshot, PutCall(Prepared(snapshot), done), null) : await CommitCallEnd(snapshot, done, ct);
         // An accept keeps a call intent for this call; reject or end drops it, so only accepted
         // calls keep one.
         if (call.PendingAction == "accept") MarkCallIntent(snapshot, call.CallId); else ClearCallIntent(snapshot, call.CallId);
@@ -127,6 +128,7 @@ public sealed partial class DeviceClient : IDisposable
             }
             CheckSnapshot(snapshot, false);
             var state = Prepared(snapshot);
+            CleanupCallMedia(state);
             return Calls(state).Select(x => CallProjection(state, x)).ToArray();
         }
         catch (ApiFailure ex) when (ex.Code is "UNAUTHORIZED" or "CALLS_NOT_READY")

@@ -139,6 +139,92 @@ public sealed partial class DeviceClient
             call.ConversationId, call.CallerDeviceId, call.CalleeDeviceId, call.Epoch,
             reason), ContentJson);
 
+    const string CallInviteKind = "call_invite", CallEndKind = "call_end";
+
+    /// <summary>
+    /// Creates the call on the server and queues the MLS invite with the ringing row in one commit;
+    /// cancel_create ends a call this process abandoned (NOT_FOUND: it was never created).
+    /// </summary>
+    async Task<Snapshot> CompleteCallCreate(Snapshot snapshot, PendingCall call, CancellationToken ct)
+    {
+        CallInfo? info = null;
+        if (call.PendingAction == "create")
+            info = ReadMessaging<CallInfo>(await RequestSnapshot(snapshot, "POST", "calls",
+                new CreateCallRequest(call.CallId, call.ConversationId, call.Video), true, false, ct));
+        else
+            try { info = ReadMessaging<CallInfo>(await RequestSnapshot(snapshot, "POST", $"calls/{call.CallId}/end", null, true, false, ct)); }
+            catch (ApiFailure ex) when (ex.Code == "NOT_FOUND") { }
+        if (info is not null) ValidateCallInfo(call, info);
+        var done = call with { State = info?.State ?? "failed", PendingAction = null, Info = info ?? call.Info };
+        if (call.PendingAction == "create" && !TerminalCall(done.State))
+        {
+            done = done with { InviteQueued = true };
+            snapshot = QueueContentCore(snapshot, call.InviteMessageId!, call.ConversationId, CallInviteKind,
+                InvitePayload(call, info!), state => PutCall(WithoutHistory(state, call.InviteMessageId!), done));
+            return await FlushOutbox(snapshot, ct);
+        }
+        ClearCallIntent(snapshot, call.CallId);
+        StopCallMedia(call.CallId);
+        return await CommitCallEnd(snapshot, done, ct);
+    }
+
+    /// <summary>
+    /// Commits a finished call; when the peer knows of it (an invite was sent or received) the
+    /// end message goes out with it, once.
+    /// </summary>
+    async Task<Snapshot> CommitCallEnd(Snapshot snapshot, PendingCall call, CancellationToken ct)
+    {
+        var own = Prepared(snapshot).OwnDevice.Binding.DeviceId;
+        if (call.EndQueued || call.CallerDeviceId == own && !call.InviteQueued)
+            return CommitMessaging(snapshot, PutCall(Prepared(snapshot), call), null);
+        var ended = call with { EndQueued = true };
+        snapshot = QueueContentCore(snapshot, call.EndMessageId!, call.ConversationId, CallEndKind,
+            EndPayload(call, call.State), state => PutCall(WithoutHistory(state, call.EndMessageId!), ended));
+        return await FlushOutbox(snapshot, ct);
+    }
+
+    /// <summary>Call messages travel with the chat's content but are not chat history.</summary>
+    static MessagingState WithoutHistory(MessagingState state, string messageId) =>
+        state with { History = [.. state.History.Where(x => x.MessageId != messageId)] };
+
+    /// <summary>
+    /// Applies received call content from the chat's peer: an invite adds a ringing incoming call,
+    /// an end finishes the call it names (SyncCalls then stops its media). Content that does not
+    /// fit the chat is ignored. Called by the receive path (ApplyContent) for the call kinds.
+    /// </summary>
+    static MessagingState ApplyCallContent(MessagingState state, string kind, JsonElement payload,
+        string conversationId, string senderDeviceId, string messageId)
+    {
+        var own = state.OwnDevice.Binding.DeviceId;
+        var chat = state.Chats.SingleOrDefault(x => x.ConversationId == conversationId);
+        if (chat?.Conversation is null || chat.Peer.Binding.DeviceId != senderDeviceId) return state;
+        try
+        {
+            if (kind == CallInviteKind)
+            {
+                var invite = payload.Deserialize<CallInviteWire>(ReadJson);
+                RequireId(invite!.CallId); RequireId(messageId);
+                if (invite.Version != 1 || invite.ConversationId != conversationId ||
+                    invite.CallerDeviceId != senderDeviceId || invite.CalleeDeviceId != own ||
+                    invite.Epoch > 9007199254740991UL || invite.RingExpiresAt != invite.CreatedAt + 60 ||
+                    Calls(state).Any(x => x.CallId == invite.CallId)) return state;
+                return PutCall(state, new PendingCall(1, invite.CallId, conversationId, senderDeviceId, own,
+                    invite.Video, invite.Epoch, "ringing", messageId, MessagingId(), invite.CreatedAt));
+            }
+            if (kind == CallEndKind)
+            {
+                var end = payload.Deserialize<CallEndWire>(ReadJson);
+                var call = Calls(state).SingleOrDefault(x => x.CallId == end!.CallId);
+                if (call is null || end!.Version != 1 || end.ConversationId != conversationId ||
+                    end.CallerDeviceId != call.CallerDeviceId || end.CalleeDeviceId != call.CalleeDeviceId ||
+                    TerminalCall(call.State) || call.PendingAction is not null) return state;
+                return PutCall(state, call with { State = TerminalCall(end.Reason) ? end.Reason : "ended" });
+            }
+        }
+        catch (Exception ex) when (ex is JsonException or ArgumentException or InvalidOperationException) { }
+        return state;
+    }
+
     CallView CallProjection(MessagingState state, PendingCall call)
     {
         bool hasMedia;

@@ -271,6 +271,27 @@ public sealed class VoiceRtcHandoff
             }
         }
 
+        /// <summary>
+        /// The page's answer to rtc.teardown: it echoes the page nonce and both tickets once its
+        /// media is stopped. Only a granted session that is stopping, with native operations
+        /// returned, accepts it.
+        /// </summary>
+        public bool AcknowledgeTeardown(string? pageNonce, string? sessionTicket, string? teardownTicket)
+        {
+            static bool Same(string? value, string expected) => Hex(value, 64) &&
+                System.Security.Cryptography.CryptographicOperations.FixedTimeEquals(
+                    System.Text.Encoding.ASCII.GetBytes(value!), System.Text.Encoding.ASCII.GetBytes(expected));
+            lock (owner.sync)
+            {
+                if (!Current || !stopping || !nativeReturned || !grantStarted || nonce is null ||
+                    !Same(pageNonce, nonce) || !Same(sessionTicket, SessionTicket) || !Same(teardownTicket, teardown!))
+                    return false;
+                acknowledged = true;
+                sdkReturned.TrySetResult(true);
+                return true;
+            }
+        }
+
         public bool ReleaseAfterViewDisposed()
         {
             lock (owner.sync)
