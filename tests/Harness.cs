@@ -71,6 +71,24 @@ public sealed class World : IAsyncDisposable
         return peer;
     }
 
+    /// <summary>
+    /// Two enrolled peers with a ready conversation: both prepare messaging, the first starts a
+    /// conversation with the fingerprint lookupContact shows, the second syncs and confirms the first's.
+    /// </summary>
+    public async Task<(Peer First, Peer Second, string ConversationId)> Connected(string first, string second)
+    {
+        var a = await Enrolled(first);
+        var b = await Enrolled(second);
+        await a.Call("prepareMessaging");
+        await b.Call("prepareMessaging");
+        var fingerprint = (await a.Call("lookupContact", new { username = second })).GetProperty("fingerprint").GetString();
+        var cid = (await a.Call("startConversation", new { username = second, fingerprint })).GetProperty("conversationId").GetString()!;
+        await b.Call("syncInbox");
+        var back = (await b.Call("lookupContact", new { username = first })).GetProperty("fingerprint").GetString();
+        await b.Call("confirmContact", new { conversationId = cid, fingerprint = back });
+        return (a, b, cid);
+    }
+
     public async ValueTask DisposeAsync()
     {
         foreach (var peer in peers) peer.Dispose();

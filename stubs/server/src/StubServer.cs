@@ -35,6 +35,10 @@ public static class StubServer
         var authed = api.MapGroup("").AddEndpointFilter(async (context, next) =>
             state.Authenticate(context.HttpContext) ? await next(context) : MessengerState.Error("UNAUTHORIZED", StatusCodes.Status401Unauthorized));
         AccountEndpoints.Map(api, authed, state);
+        DeletionEndpoints.Map(api, authed, state);
+        CallEndpoints.Map(api, authed, state);
+        MessagingEndpoints.Map(api, authed, state);
+        AttachmentEndpoints.Map(api, authed, state);
         await app.StartAsync();
         return app;
     }
