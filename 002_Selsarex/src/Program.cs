@@ -1054,7 +1054,7 @@ internal class Program : System.Windows.Application
                             if (client is null || client.IsLocked || !passwordVault!.IsUnlocked || passwordPending || autoLock!.IsBackground)
                                 throw new InvalidOperationException("Сначала откройте SELSAREX для переписки.");
                             reply = new NativeReply(request.Id, true,
-                                client.MessageActionCapabilities(includeMineEdit: true), null, client.CaptureUiVisibility(), null);
+                                client.MessageActionCapabilities(nativeClipboardAvailable: true), null, client.CaptureUiVisibility(), null);
                         }
                         else if (native == "copyMessageText")
                         {
@@ -1355,7 +1355,7 @@ internal class Program : System.Windows.Application
                 string reason = null!;
                 // BeginConfirmation returns null when the arm no longer matches the epoch,
                 // visibility or marks. reason then holds the text for the UI.
-                var lease = alarmHold.BeginConfirmation(armId, epoch, visibility, AlarmMarks(), ref reason);
+                var lease = alarmHold.BeginConfirmation(armId, epoch, visibility, AlarmMarks(), out reason);
                 if (lease is null)
                     return new { locked = false, status = "cancelled", message = reason };
                 bool purgeStarted = false;
@@ -1426,7 +1426,7 @@ internal class Program : System.Windows.Application
                         lease.Token);
                     if (!result.Matched || !StillCurrent())
                         return new { locked = false,
-                            status = result.Status == WindowsAlarmBiometricStatus.Unavailable ? "unavailable" : "cancelled",
+                            status = result.Status == AlarmBiometricStatus.Unavailable ? "unavailable" : "cancelled",
                             message = "Отпечаток не подтвердил ALARM. Чаты сохранены; приложение остаётся открытым." };
                     // promptFinished is set before Close, so the Closed handler does not cancel
                     // the arm after a successful match.

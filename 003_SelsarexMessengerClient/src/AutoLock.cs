@@ -106,4 +106,13 @@ public sealed class AutoLockSettingsStore
         }
         finally{CryptographicOperations.ZeroMemory(plain);if(protectedBytes is not null)CryptographicOperations.ZeroMemory(protectedBytes);}
     }
+    /// <summary>Missing, oversized, unreadable or malformed settings give the default, never a throw.</summary>
+    public AutoLockSettings Load()
+    {
+        var protectedBytes=storage.Read(MaximumProtectedBytes);byte[]?plain=null;
+        if(protectedBytes is null||protectedBytes.Length is 0 or >MaximumProtectedBytes)return new AutoLockSettings();
+        try{plain=protector.Unprotect(protectedBytes);return plain is null?new AutoLockSettings():AutoLockSettingsCodec.Decode(plain,context);}
+        catch(FormatException){return new AutoLockSettings();}
+        finally{CryptographicOperations.ZeroMemory(protectedBytes);if(plain is not null)CryptographicOperations.ZeroMemory(plain);}
+    }
 }
