@@ -37,7 +37,8 @@ internal sealed unsafe class WinBioSession : IWindowsAlarmBiometricSession
 
     public WinBioSession()
     {
-        var sid = WindowsIdentity.GetCurrent().User ?? throw new InvalidOperationException();
+        using var user = WindowsIdentity.GetCurrent();
+        var sid = user.User ?? throw new InvalidOperationException();
         BitConverter.TryWriteBytes(identity.AsSpan(0), IdTypeSid);
         BitConverter.TryWriteBytes(identity.AsSpan(4), (uint)sid.BinaryLength);
         sid.GetBinaryForm(identity, 8);
