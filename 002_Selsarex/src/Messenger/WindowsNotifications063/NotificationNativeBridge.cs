@@ -64,7 +64,7 @@ public sealed class NotificationNativeBridge {
     case "localMessages":RequireLocal();selectedAfterReply=Str(request,"conversationId");result=client.LocalMessages(selectedAfterReply);break;
     case "lookupContact":RequireLocal();result=await client.LookupPreview(Str(request,"username"),ct);break;
     case "startConversation":RequireLocal();result=await client.StartConversation(Str(request,"username"),Str(request,"fingerprint"),ct);break;
-    case "confirmContact":RequireLocal();result=await client.ConfirmIncomingConversation(Str(request,"conversationId"),Str(request,"fingerprint"),ct);break;
+    case "confirmContact":RequireLocal();result=await client.AcceptInvitationAsync(Str(request,"conversationId"),Str(request,"fingerprint"),ct);break;
     case "sendText":RequireLocal();result=await client.SendText(Str(request,"conversationId"),Str(request,"text"),ct);break;
     case "messageActionCapabilities":RequireLocal();result=client.MessageActionCapabilities(false);break;
     // A missing or JSON null quote both send no quote.
