@@ -135,7 +135,7 @@ public sealed partial class DeviceClient
     {
         var state = Prepared(snapshot);
         var pending = state.Packages.Where(x => !x.Published).ToArray();
-        var missing = Math.Min(Math.Clamp(pool?.Target ?? 0, 0, 16) - (pool?.Available ?? 0), 16) - pending.Length;
+        var missing = Math.Clamp(pool?.Target ?? 0, 0, 16) - (pool?.Available ?? 0) - pending.Length;
         if (missing > 0)
         {
             using var owner = ImportKey(snapshot.Identity.PrivateKey);
