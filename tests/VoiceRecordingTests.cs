@@ -8,10 +8,12 @@ namespace Selsarex.Tests;
 /// A plain microphone behind IWaveApi: every tick it fills the oldest queued buffer (all of them when
 /// fast) with the running sample k*31 until limit samples are out, marks it done and signals the
 /// endpoint, as winmm does. It runs on its own thread, like the driver, so a busy pool cannot slow it.
+/// Opened for playback it is a speaker instead: it keeps the bytes of each queued buffer in Played.
 /// </summary>
 internal sealed class TestMicrophone(bool fast, int limit = int.MaxValue) : IWaveApi
 {
     public readonly ManualResetEventSlim Delivered = new();
+    public readonly MemoryStream Played = new();
     private readonly Queue<WaveBuffer> queue = new();
     private bool stopped;
     private int sample;
@@ -27,7 +29,9 @@ internal sealed class TestMicrophone(bool fast, int limit = int.MaxValue) : IWav
             if (stopped) return;
             for (var n = fast ? queue.Count : Math.Min(1, queue.Count); n > 0 && sample < limit; n--)
             {
-                var b = queue.Dequeue(); var pcm = new short[b.Capacity / 2];
+                var b = queue.Dequeue();
+                if (!e.Capture) { var played = new byte[b.Read().Length]; Marshal.Copy(b.Data, played, 0, played.Length); Played.Write(played); Mark(b, 0x03, 0); continue; }
+                var pcm = new short[b.Capacity / 2];
                 for (var i = 0; i < pcm.Length; i++) pcm[i] = (short)(sample++ * 31);
                 Marshal.Copy(pcm, 0, b.Data, pcm.Length); Mark(b, 0x03, (uint)b.Capacity);
             }
