@@ -193,7 +193,8 @@ public sealed partial class DeviceClient : IDisposable
                 throw new InvalidOperationException("Отклонить может получатель звонка");
             // The "ending" state and the pending action are committed before the request. If the
             // request fails, the next SyncCalls finishes the action via CompleteCallAction.
-            var updated = row with { State = "ending", PendingAction = action };
+            // A call whose create never completed is cancelled instead, since the server may not know it.
+            var updated = row with { State = "ending", PendingAction = row.PendingAction == "create" ? "cancel_create" : action };
             snapshot = CommitMessaging(snapshot, PutCall(state, updated), null);
             snapshot = await CompleteCallAction(snapshot, Calls(Prepared(snapshot)).Single(x => x.CallId == callId), budget.Token);
             CheckSnapshot(snapshot, false);
