@@ -1,3 +1,4 @@
+using System.Text.Json;
 using Selsarex.Messenger.Client;
 using Selsarex.Messenger.Windows;
 using Selsarex.Messenger.WindowsNotifications063;
@@ -21,6 +22,36 @@ public sealed class NotificationSessionTests
         public readonly AutoResetEvent Signal = new(false);
         public bool Wait(int milliseconds) => Signal.WaitOne(milliseconds);
         public void Dispose() => Signal.Dispose();
+    }
+
+    [Fact]
+    public async Task BobsMessageReachesAlicesSinkOnlyOutsideTheOpenChatAndNotOnceRevoked()
+    {
+        await using var world = await World.Start();
+        var (alice, bob, cid) = await world.Connected("alice", "bob");
+        var saved = (await alice.Call("openSavedMessages")).GetProperty("conversationId").GetString();
+        var toasts = new Toasts();
+        var session = new WindowsNotificationSession(alice.Client, 1, new WindowsGenericNotificationSink(toasts));
+        // Alice's page requests go through the bridge the program builds with the session.
+        var bridge = new NotificationNativeBridge(alice.Client, false, null, session);
+        var id = 0;
+        async Task Call(string action, object payload) =>
+            Assert.True((await bridge.Handle(JsonSerializer.Serialize(new { id = ++id, action, payload }))).Ok, action);
+        // As Program publishes it once unlocked with the window active.
+        session.PublishUi(true, true, false, true);
+        async Task<int> Arrives(string? opened)
+        {
+            if (opened is not null) await Call("localMessages", new { conversationId = opened });
+            await bob.Call("sendText", new { conversationId = cid, text = "привет" });
+            await Call("syncInbox", new { });
+            return toasts.Shown;
+        }
+        Assert.Equal(0, await Arrives(cid));
+        Assert.Equal(1, await Arrives(saved));
+        // A session lock revokes; reactivating the window alone does not bring the open chat back.
+        session.Revoke();
+        session.PublishUi(true, true, false);
+        Assert.Equal(1, await Arrives(null));
     }
 
     [Fact]
