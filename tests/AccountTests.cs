@@ -40,7 +40,7 @@ public sealed class AccountTests
         var locked = await alice.Send("refreshState");
         Assert.False(locked.Ok);
         Assert.Equal("Приложение заблокировано", locked.Error);
-        Assert.True((await alice.Call("ready")).GetProperty("state").GetProperty("locked").GetBoolean());
+        Assert.True((await alice.Call("ready")).GetProperty("locked").GetProperty("ok").GetBoolean());
 
         alice.Client.UnlockIfCurrent(alice.Client.CaptureUnlockTicket());
         Assert.Equal("alice", (await alice.Call("refreshState")).GetProperty("displayName").GetString());

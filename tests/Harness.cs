@@ -1,6 +1,7 @@
 using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
 using Selsarex.Messenger.Client;
+using Selsarex.Messenger.WindowsNotifications063;
 using Selsarex.Stubs;
 
 namespace Selsarex.Tests;
@@ -19,14 +20,14 @@ public sealed class Peer : IDisposable
 {
     public MemoryVault Vault { get; } = new();
     public DeviceClient Client { get; }
-    public NativeBridge Bridge { get; }
+    public NotificationNativeBridge Bridge { get; }
     int nextId;
 
     public Peer(Uri server, byte[]? stored = null)
     {
         if (stored is not null) Vault.Write(stored);
         Client = new DeviceClient(Vault, server);
-        Bridge = new NativeBridge(Client, false);
+        Bridge = new NotificationNativeBridge(Client, false);
     }
 
     /// <summary>Sends one page request {id, action, payload} and returns the reply.</summary>
