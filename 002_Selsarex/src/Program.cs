@@ -521,7 +521,10 @@ internal class Program : System.Windows.Application
             async Task ReplaceProfileAsync()
             {
                 if (notifications is not null) await notifications.RetireAsync();
-                var next = new DeviceClient(passwordVault!);
+                // SELSAREX_DEV_SERVER points the client at a development server; DeviceClient
+                // itself accepts only plain http on a loopback address there.
+                var devServer = Environment.GetEnvironmentVariable("SELSAREX_DEV_SERVER");
+                var next = new DeviceClient(passwordVault!, string.IsNullOrEmpty(devServer) ? null : new Uri(devServer));
                 try
                 {
                     next.ConfigureAttachmentStorage(folder);
