@@ -13,7 +13,7 @@ public sealed class CallTests
     const string Document = DeviceClient.TrustedRtcDocument;
 
     /// <summary>A call window's native side with a page that answers rtc.teardown the way call.js does.</summary>
-    sealed class Page
+    internal sealed class Page
     {
         public readonly VoiceRtcHandoff Handoff = new();
         public WindowsNativeRtcSession Session = null!;

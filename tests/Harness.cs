@@ -23,10 +23,10 @@ public sealed class Peer : IDisposable
     public NotificationNativeBridge Bridge { get; }
     int nextId;
 
-    public Peer(Uri server, byte[]? stored = null)
+    public Peer(Uri server, byte[]? stored = null, HttpMessageHandler? wait = null)
     {
         if (stored is not null) Vault.Write(stored);
-        Client = new DeviceClient(Vault, server);
+        Client = new DeviceClient(Vault, server, waitMessageHandler: wait);
         Bridge = new NotificationNativeBridge(Client, false);
     }
 
@@ -57,9 +57,9 @@ public sealed class World : IAsyncDisposable
         Server = await StubServer.StartAsync(new() { Invites = ["invite-1", "invite-2", "invite-3"], Clock = clock ?? TimeProvider.System })
     };
 
-    public Peer NewPeer()
+    public Peer NewPeer(HttpMessageHandler? wait = null)
     {
-        var peer = new Peer(Endpoint);
+        var peer = new Peer(Endpoint, wait: wait);
         peers.Add(peer);
         return peer;
     }

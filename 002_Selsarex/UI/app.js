@@ -81,19 +81,23 @@ window.alarmCommittedUi = () => {
   return true;
 };
 
-function applyState(state) {
+// A registered device with a session prepares messaging (key packages) before anything is loaded.
+async function applyState(state) {
   if (state.applicationLocked || state.locked) { lockUi(state.needsSetup); return; }
   unlocked = true;
   show("main");
   $("account").textContent = state.registered
     ? "Пользователь: " + state.username + (state.hasSession ? "" : " (нет сеанса — войдите на сервер)")
     : "Устройство не зарегистрировано.";
+  if (!state.registered || !state.hasSession) return;
+  const prepared = await call("prepareMessaging");
+  if (!prepared.ok) $("status").textContent = prepared.error;
 }
 
 async function boot() {
   const reply = await call("ready");
   if (!reply.ok) { show("lock"); $("lockError").textContent = reply.error; return; }
-  applyState(reply.data.state);
+  await applyState(reply.data.state);
   if (unlocked) await loadMain();
 }
 
@@ -101,7 +105,7 @@ async function unlock() {
   $("lockError").textContent = "";
   const reply = await call("unlock");
   if (!reply.ok) { $("lockError").textContent = reply.error; return; }
-  applyState(reply.data.state);
+  await applyState(reply.data.state);
   if (!unlocked) return;
   const file = reply.data.selectedFile;
   if (file) showSelected(file);
@@ -142,7 +146,8 @@ function showSelected(file) {
   $("selectedFile").textContent = file ? file.name + " (" + file.length + " байт)" : "Файл не выбран.";
 }
 
-// Long poll for changes while unlocked; a failure waits a little before the next try.
+// Long poll for changes while unlocked; a failure waits a little before the next try. A change, or
+// an unused wait once its delay has passed, runs the sync of the "Синхронизировать" button.
 let waiting = false;
 const sleep = ms => new Promise(resolve => setTimeout(resolve, ms));
 async function waitLoop() {
@@ -153,8 +158,11 @@ async function waitLoop() {
       const reply = await call("waitInbox");
       if (!unlocked) break;
       if (!reply.ok) { await sleep(5000); continue; }
-      if (reply.data.changed) { await refreshChats(); if (chat) await openChat(chat); }
       await sleep(Math.max(reply.data.pollDelayMilliseconds || 0, 250));
+      if (unlocked && (reply.data.changed || !reply.data.waitUsed)) {
+        const synced = await call("syncInbox", payloads.syncInbox());
+        if (synced.ok && unlocked) await after.syncInbox(synced.data);
+      }
     }
   } finally { waiting = false; }
 }
@@ -255,7 +263,7 @@ const after = {
   updateStatus: showUpdate, checkUpdate: showUpdate, downloadUpdate: showUpdate, installUpdate: showUpdate,
   listChats: refreshChats, openSavedMessages: refreshChats, startConversation: refreshChats, confirmContact: refreshChats,
   setAlarmChats: refreshChats, alarmStatus: refreshChats,
-  syncInbox: data => { refreshChats(); if (data.calls) showCalls(data.calls); },
+  syncInbox: async data => { await refreshChats(); if (data.calls) showCalls(data.calls); if (chat) await openChat(chat); },
   listContactFolders: data => { $("folders").value = JSON.stringify(data); },
   sendText: () => { $("text").value = ""; openChat(chat); },
   sendReply: () => { $("text").value = ""; replyTo = null; $("replyTo").textContent = "—"; openChat(chat); },
