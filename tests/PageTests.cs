@@ -1,4 +1,3 @@
-using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -15,7 +14,7 @@ public sealed class PageHost : IDisposable
     readonly Process node;
     readonly Peer peer;
     readonly SemaphoreSlim output = new(1, 1);
-    readonly ConcurrentDictionary<string, TaskCompletionSource<string>> reads = new();
+    TaskCompletionSource<string>? read;
 
     public PageHost(Peer peer)
     {
@@ -33,7 +32,7 @@ public sealed class PageHost : IDisposable
         while (await node.StandardOutput.ReadLineAsync() is { } line)
         {
             var message = JsonNode.Parse(line)!;
-            if ((string?)message["read"] is { } read) { if (reads.TryRemove(read, out var pending)) pending.TrySetResult((string)message["text"]!); }
+            if (message["read"] is not null) read?.TrySetResult((string)message["text"]!);
             else _ = Task.Run(async () => await Send(await peer.Bridge.Handle(line)));
         }
     }
@@ -55,7 +54,7 @@ public sealed class PageHost : IDisposable
         var shown = "";
         for (var until = DateTime.UtcNow.AddSeconds(30); DateTime.UtcNow < until; await Task.Delay(200))
         {
-            var read = reads.GetOrAdd(id, _ => new(TaskCreationOptions.RunContinuationsAsynchronously));
+            read = new(TaskCreationOptions.RunContinuationsAsynchronously);
             await Send(new { read = id });
             if ((shown = await read.Task.WaitAsync(TimeSpan.FromSeconds(10))).Contains(text)) return;
         }
