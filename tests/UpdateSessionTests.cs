@@ -24,7 +24,7 @@ public sealed class UpdateSessionTests : IDisposable
 
     public void Dispose() { session.Dispose(); peer.Dispose(); Directory.Delete(directory, true); }
 
-    private UpdateManager Create() => WindowsUpdates.Create(signer.Profile, directory, session, session.CanInstallOnUiThread, launched.Add, () => shutdowns++,
+    private UpdateManager Create(NativeUpdateSession? with = null) => WindowsUpdates.Create(signer.Profile, directory, with ?? session, (with ?? session).CanInstallOnUiThread, launched.Add, () => shutdowns++,
         new UpdateHost(new() { [signer.Profile.ManifestUri] = signer.Sign(signer.Payload(Installer)), [signer.Profile.ArtifactUri(19)] = Installer }), new FixedClock());
 
     private async Task<JsonElement> Call(UpdateManager manager, string action, object? payload = null)
@@ -88,6 +88,37 @@ public sealed class UpdateSessionTests : IDisposable
         await manager.DownloadAsync();
         await WindowsUpdates.PrepareOnExitAsync(manager, CancellationToken.None);
         Assert.Equal((phase, launches, 0), (manager.Status.Phase, launched.Count, shutdowns));
+    }
+
+    [Fact]
+    public async Task AHandoffPastItsGatesWhenTheDispatchReturnsDecidesTheInstallResult()
+    {
+        // The install's dispatch returns once its action, on its own thread, reads the shell state
+        // right before the handoff; that read lasts until the install has returned, or one second.
+        using var reading = new SemaphoreSlim(0);
+        using var returned = new ManualResetEventSlim();
+        Task? native = null;
+        var installing = false;
+        using var racing = new NativeUpdateSession((action, _) =>
+        {
+            if (!installing) { action(); return Task.CompletedTask; }
+            native = Task.Run(action);
+            reading.Wait();
+            return Task.CompletedTask;
+        }, () =>
+        {
+            if (installing) { reading.Release(); returned.Wait(1000); }
+            return activity;
+        });
+        using var manager = Create(racing);
+        await racing.PublishAsync();
+        await manager.CheckAsync();
+        await manager.DownloadAsync();
+        installing = true;
+        var phase = (await manager.InstallAsync()).Phase;
+        returned.Set();
+        await native!;
+        Assert.Equal(("installing", 1), (phase, launched.Count));
     }
 
     [Fact]

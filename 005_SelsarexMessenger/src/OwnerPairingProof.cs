@@ -12,9 +12,9 @@ public static class OwnerPairingProof
         if (pairId == null || !Regex.IsMatch(pairId, @"\A[0-9a-f]{32}\z") ||
             text == null || text.Length > 240 || expiresAt <= now || expiresAt > now + 330)
             throw new ArgumentException("Некорректное подтверждение устройства владельца");
-        // Hex of SHA-256 over the Base64 SPKI text, so the signed text names this exact public
-        // key; a text made for another key fails the match.
-        string key_spki = Convert.ToHexString(SHA256.HashData(
+        // Lowercase hex of SHA-256 over the Base64 SPKI text, like the text's other hex fields, so
+        // the signed text names this exact public key; a text made for another key fails the match.
+        string key_spki = Convert.ToHexStringLower(SHA256.HashData(
             Encoding.UTF8.GetBytes(Convert.ToBase64String(key.ExportSubjectPublicKeyInfo()))));
         if (!Regex.IsMatch(text, "\\APRAVDA_OWNER_PAIR_V1\\n" + pairId +
             "\\n[0-9a-f]{64}\\n" + key_spki + "\\z"))

@@ -50,22 +50,28 @@ public sealed class NativePriorityInstallerAdapter : IPriorityUpdateInstaller
         int committed=0;
         int active=1;
         int callbackUsed=0;
+        object handoff=new();
         try
         {
             // The dispatched action runs at most once, and only while Prepare is still waiting;
             // all gates are re-read on the native thread immediately before the handoff.
             await dispatchNative(()=>
             {
-                // Publication can be delayed even after this bounded request has
-                // already completed. A stale queued item must be inert;
-                // otherwise it would launch an installer after Prepare returned false.
-                if(Volatile.Read(ref active)==0 ||
-                   Interlocked.CompareExchange(ref callbackUsed,1,0)!=0)return;
-                if(pending.IsCancellationRequested || !permit.IsCurrent || !nativeAllowed() ||
-                   (automatic && !automaticOptIn()))return;
-                // The commit flag is set only after nativeHandoff returns without throwing, so a
-                // cancelled or failed handoff leaves the result false.
-                permit.TryNativeHandoff(()=>{pending.Token.ThrowIfCancellationRequested();nativeHandoff(update,automatic);Volatile.Write(ref committed,1);});
+                // The gates and the handoff hold one lock with the disarm below, so a callback
+                // that passed the active check finishes before Prepare decides its result.
+                lock(handoff)
+                {
+                    // Publication can be delayed even after this bounded request has
+                    // already completed. A stale queued item must be inert;
+                    // otherwise it would launch an installer after Prepare returned false.
+                    if(Volatile.Read(ref active)==0 ||
+                       Interlocked.CompareExchange(ref callbackUsed,1,0)!=0)return;
+                    if(pending.IsCancellationRequested || !permit.IsCurrent || !nativeAllowed() ||
+                       (automatic && !automaticOptIn()))return;
+                    // The commit flag is set only after nativeHandoff returns without throwing, so a
+                    // cancelled or failed handoff leaves the result false.
+                    permit.TryNativeHandoff(()=>{pending.Token.ThrowIfCancellationRequested();nativeHandoff(update,automatic);Volatile.Write(ref committed,1);});
+                }
             },pending.Token).ConfigureAwait(false);
         }
         catch(OperationCanceledException) when(Volatile.Read(ref committed)==1)
@@ -75,8 +81,9 @@ public sealed class NativePriorityInstallerAdapter : IPriorityUpdateInstaller
         }
         finally
         {
-            // Disarms any callback still queued, so it cannot launch after this method returns.
-            Volatile.Write(ref active,0);
+            // Waits for a callback already past the active check, then disarms any callback still
+            // queued, so it cannot launch after this method returns.
+            lock(handoff)Volatile.Write(ref active,0);
         }
         return Volatile.Read(ref committed)==1;
     }
