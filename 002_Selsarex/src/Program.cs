@@ -517,7 +517,7 @@ internal class Program : System.Windows.Application
             // Builds a fresh client after the first unlock. Notifications are retired first so the
             // old session stops before the new one starts. The client field is assigned only after
             // storage and foreground state are configured. If any later step throws, the new
-            // client is disposed; client may already point at it by then.
+            // client is disposed and client no longer points at it.
             async Task ReplaceProfileAsync()
             {
                 if (notifications is not null) await notifications.RetireAsync();
@@ -539,7 +539,7 @@ internal class Program : System.Windows.Application
                     voiceBridge?.Refresh();
                     PublishNotificationUi(true);
                 }
-                catch { next.Dispose(); throw; }
+                catch { if (client == next) client = null; next.Dispose(); throw; }
             }
             // Progress reports are coalesced, then checked twice: once on the reporting thread,
             // and again on the dispatcher just before the script runs, because the session may
@@ -1037,6 +1037,7 @@ internal class Program : System.Windows.Application
                                 // and blocks updates while it runs.
                                 if (native is "voiceSend")
                                 {
+                                    if (sendingFile) throw new InvalidOperationException("Дождитесь текущей передачи файла.");
                                     sendingFile = true;
                                     try
                                     {

@@ -116,10 +116,10 @@ public sealed partial class DeviceClient : IDisposable
         // replies pointing at it, and records the tombstone and deletion bookkeeping together.
         state = state with
         {
-            History = state.History.Where(x => x.MessageId != c.MessageId)
+            History = state.History.Where(x => x.ConversationId != c.ConversationId || x.MessageId != c.MessageId)
                 .Select(x => ClearReplyTo(x, c.ConversationId, c.MessageId)).ToArray(),
-            Outbox = state.Outbox.Where(x => x.Request.MessageId != c.MessageId).ToArray(),
-            HeldInbox = Held(state).Where(x => x.MessageId != c.MessageId).ToArray(),
+            Outbox = state.Outbox.Where(x => x.Request.ConversationId != c.ConversationId || x.Request.MessageId != c.MessageId).ToArray(),
+            HeldInbox = Held(state).Where(x => x.ConversationId != c.ConversationId || x.MessageId != c.MessageId).ToArray(),
             Reactions = Reactions(state).Where(x => x.ConversationId != c.ConversationId ||
                 x.TargetMessageId != c.MessageId).ToArray(),
             LocalMessageTombstones = HideMessage(state.LocalMessageTombstones, c.ConversationId, c.MessageId),

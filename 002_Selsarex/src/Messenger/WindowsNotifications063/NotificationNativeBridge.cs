@@ -51,7 +51,7 @@ public sealed class NotificationNativeBridge {
     case "refreshState":result=await client.State(ct);break;
     // Long-polls for at most 20000 milliseconds.
     case "waitInbox":RequireLocal();result=await client.WaitForMessagingChange(20000,ct);break;
-    case "setSyncWaitVisible":RequireLocal();client.SetMessagingWaitChatVisible(request.Payload.GetProperty("visible").GetBoolean());result=new{Visible=true};break;
+    case "setSyncWaitVisible":{RequireLocal();var visible=request.Payload.GetProperty("visible").GetBoolean();client.SetMessagingWaitChatVisible(visible);result=new{Visible=visible};break;}
     case "cancelSyncWait":RequireLocal();client.InterruptMessagingWait();result=new{Cancelled=true};break;
     case "prepareMessaging":RequireLocal();result=await client.PrepareMessaging(ct);break;
     case "listChats":RequireLocal();result=client.ListChats();break;

@@ -225,7 +225,9 @@ public sealed class WindowsNotificationSession : INativeInboxNotification
             // Epoch cancellation stops only notification delivery, not the authenticated inbox
             // sync.
             var token = CancellationTokenSource.CreateLinkedTokenSource(outer.Token, notificationEpoch.Token);
-            var task = RunObservedAsync(outer, token);
+            // The pass starts on the thread pool, so its snapshot and the start of the server sync
+            // never run under this lock.
+            var task = Task.Run(() => RunObservedAsync(outer, token));
             operations.Add(task);
             // Removal runs on completion in any state, so ActiveOperations counts only live
             // passes.
@@ -269,7 +271,10 @@ public sealed class WindowsNotificationSession : INativeInboxNotification
                 // The inbox sync always runs, even when no notification will be prepared.
                 core = await client.SyncInbox(corePending.Token).ConfigureAwait(false);
                 if (observation is null)
+                {
+                    lock (sync) last = new(0, 0, unavailable ?? "NOTIFICATION_UNAVAILABLE");
                     return core;
+                }
                 // A sync is a fresh conservative publication; an ambiguous final probe suppresses only
                 // its visible array, never the newly authenticated inbox values.
                 policy.PublishAccess(source.CaptureAccess());
