@@ -78,7 +78,7 @@ public sealed class NotificationForeground
         }
     }
 
-    private static bool Id(string value)
+    private static bool IsHexId(string value)
     {
         // Accepts exactly 32 lowercase hex characters; uppercase or any other length is rejected.
         return value is not null && value.Length == 32 && value.All(
@@ -99,8 +99,8 @@ public sealed class NotificationForeground
             if (
                 copied.Count == NotificationForeground.MaximumHistory
                 || row is null
-                || !NotificationForeground.Id(row.MessageId)
-                || !NotificationForeground.Id(row.ConversationId)
+                || !NotificationForeground.IsHexId(row.MessageId)
+                || !NotificationForeground.IsHexId(row.ConversationId)
                 || !unique.Add(row.MessageId)
             )
             {
@@ -161,7 +161,7 @@ public sealed class NotificationForeground
         ArgumentNullException.ThrowIfNull(value);
         if (value.Generation < 0 || value.Epoch < 0
             || (value.SelectedConversationId != null
-            && !Id(value.SelectedConversationId)))
+            && !IsHexId(value.SelectedConversationId)))
         {
             throw new ArgumentException("NOTIFICATION_ACCESS");
         }
