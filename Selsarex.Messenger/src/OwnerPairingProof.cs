@@ -14,13 +14,13 @@ public static class OwnerPairingProof
             throw new ArgumentException("Некорректное подтверждение устройства владельца");
         // Lowercase hex of SHA-256 over the Base64 SPKI text, like the text's other hex fields, so
         // the signed text names this exact public key; a text made for another key fails the match.
-        string key_spki = Convert.ToHexStringLower(SHA256.HashData(
+        string keyFingerprint = Convert.ToHexStringLower(SHA256.HashData(
             Encoding.UTF8.GetBytes(Convert.ToBase64String(key.ExportSubjectPublicKeyInfo()))));
         if (!Regex.IsMatch(text, "\\APRAVDA_OWNER_PAIR_V1\\n" + pairId +
-            "\\n[0-9a-f]{64}\\n" + key_spki + "\\z"))
+            "\\n[0-9a-f]{64}\\n" + keyFingerprint + "\\z"))
             throw new ArgumentException("Подтверждение не соответствует этому ключу устройства");
-        ECParameters p = key.ExportParameters(false);
-        if (p.Curve.Oid.Value != ECCurve.NamedCurves.nistP256.Oid.Value)
+        ECParameters parameters = key.ExportParameters(false);
+        if (parameters.Curve.Oid.Value != ECCurve.NamedCurves.nistP256.Oid.Value)
             throw new ArgumentException("Требуется ключ P-256");
         return Convert.ToBase64String(key.SignData(Encoding.UTF8.GetBytes(text), HashAlgorithmName.SHA256,
             DSASignatureFormat.IeeeP1363FixedFieldConcatenation));

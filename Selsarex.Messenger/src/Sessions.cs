@@ -24,8 +24,8 @@ internal static class DeviceProof
 {
 internal static string Sign(ECDsa deviceIdentity, string domain, string challengeId, string signingText, long expiresAt, long now)
 {
-    ECParameters p = deviceIdentity.ExportParameters(false);
-    if (p.Curve.Oid.Value != ECCurve.NamedCurves.nistP256.Oid.Value)
+    ECParameters parameters = deviceIdentity.ExportParameters(false);
+    if (parameters.Curve.Oid.Value != ECCurve.NamedCurves.nistP256.Oid.Value)
         throw new ArgumentException("Нужен отдельный ключ аутентификации P-256");
     // The challenge id is checked before it is spliced into the pattern below, so only 32
     // lowercase hex characters can reach the regex and it cannot add metacharacters.
