@@ -17,7 +17,7 @@ public sealed record DeliveryEnvelope(int Version, Guid MessageId, Guid SenderDe
         if (Ciphertext is null || Ciphertext.Length < 32 || Ciphertext.Length > MaxCiphertextBytes)
             throw new ArgumentException("Некорректный размер конверта");
         // Example: now=1000 accepts ExpiresAt 1001 through 605800.
-        if (ExpiresAt <= now || ExpiresAt - now > 604800)
+        if (ExpiresAt <= now || ExpiresAt - now > MessagingLimits.MaximumLifetimeSeconds)
             throw new ArgumentException("Срок хранения должен быть от текущего момента до семи суток");
     }
 }

@@ -128,7 +128,7 @@ public static class PackageProof
     /// Beyond the signature, the package must not have expired and must expire within 604800
     /// seconds (seven days) of now.
     /// </summary>
-    public static bool Verify(PublishedKeyPackage package, string authPublicKey, long now) => Verify(package, authPublicKey) && package.ExpiresAt > now && package.ExpiresAt - now <= 604800;
+    public static bool Verify(PublishedKeyPackage package, string authPublicKey, long now) => Verify(package, authPublicKey) && package.ExpiresAt > now && package.ExpiresAt - now <= MessagingLimits.MaximumLifetimeSeconds;
 
     public static string Digest(PublishedKeyPackage package) => Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(SigningText(package))));
 
@@ -139,7 +139,7 @@ public static class PackageProof
             throw new ArgumentException("Недействительный срок key package");
         }
         MessagingProofFormat.Id(package.PackageId);
-        byte[] keyPackage = MessagingProofFormat.Binary(package.KeyPackage, 16 * 1024);
+        byte[] keyPackage = MessagingProofFormat.Binary(package.KeyPackage, MessagingLimits.MaximumPackageBytes);
         // The package signs the binding's digest and the SHA-256 of the key package rather than
         // the raw bytes, so a valid signature also covers the whole binding.
         return "SELSAREX_MLS_KEY_PACKAGE_V1\n" + package.PackageId + "\n" + MlsBindingProof.Digest(package.Binding) + "\n" + Convert.ToHexStringLower(SHA256.HashData(keyPackage)) + "\n" + package.ExpiresAt.ToString(CultureInfo.InvariantCulture);
