@@ -100,11 +100,11 @@ public sealed class UpdateManager:IUpdateActions,IDisposable{
   }catch{response.Dispose();throw;}
  }
  async Task<byte[]> ReadManifest(CancellationToken cancellationToken){
-  using var response=await Response(profile.ManifestUri,cancellationToken).ConfigureAwait(false);Require(response.Content.Headers.ContentLength is null or <=16384,"MANIFEST_SIZE_INVALID");
+  using var response=await Response(profile.ManifestUri,cancellationToken).ConfigureAwait(false);Require(response.Content.Headers.ContentLength is null or <=ManifestVerifier.MaximumManifestBytes,"MANIFEST_SIZE_INVALID");
   await using var stream=await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false);using var memory=new MemoryStream();var buffer=new byte[4096];int read;
   // The manifest is capped at 16384 bytes while it is read, not only by its header, because
   // Content-Length may be absent or wrong.
-  while((read=await stream.ReadAsync(buffer,cancellationToken).ConfigureAwait(false))>0){Require(memory.Length+read<=16384,"MANIFEST_SIZE_INVALID");memory.Write(buffer,0,read);}
+  while((read=await stream.ReadAsync(buffer,cancellationToken).ConfigureAwait(false))>0){Require(memory.Length+read<=ManifestVerifier.MaximumManifestBytes,"MANIFEST_SIZE_INVALID");memory.Write(buffer,0,read);}
   return memory.ToArray();
  }
  public async Task<UpdateStatus> CheckAsync(CancellationToken cancellationToken=default){
