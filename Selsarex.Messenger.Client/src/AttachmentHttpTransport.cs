@@ -23,7 +23,7 @@ sealed class AttachmentHttpTransport:IDisposable
   // Per-request AttachmentDeadline supplies timeouts, so the client-wide timeout is disabled.
   client=new(handler){BaseAddress=endpoint,Timeout=Timeout.InfiniteTimeSpan};
  }
- static void Id(string? value){if(value is null||value.Length!=32||value.Any(c=>!char.IsAsciiHexDigit(c)||char.IsUpper(c)))throw new IOException("Некорректный идентификатор файла");}static bool Digest(string? value)=>value is not null&&value.Length==64&&value.All(c=>(c>='a'&&c<='f')||(c>='0'&&c<='9'));
+ static void ValidateId(string? value){if(value is null||value.Length!=32||value.Any(c=>!char.IsAsciiHexDigit(c)||char.IsUpper(c)))throw new IOException("Некорректный идентификатор файла");}static bool IsDigest(string? value)=>value is not null&&value.Length==64&&value.All(c=>(c>='a'&&c<='f')||(c>='0'&&c<='9'));
  HttpRequestMessage Request(HttpMethod method,string path,string token)=>new(method,new Uri(client.BaseAddress!,path)){Headers={Authorization=new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer",token)}};
  async Task<HttpResponseMessage> Send(HttpRequestMessage request,CancellationToken ct)
  {
@@ -91,23 +91,23 @@ sealed class AttachmentHttpTransport:IDisposable
      }
      catch(JsonException){throw new IOException("Некорректный ответ файлового API");}finally{CryptographicOperations.ZeroMemory(bytes);}
     }catch(Exception error){primary=error;throw;}
-    finally{await CloseRangeResponse(null,response,primary);}
+    finally{await CloseResponse(null,response,primary);}
    }catch(KnownBusy busy) when(attempt<3&&!token.IsCancellationRequested){token.ThrowIfCancellationRequested();guard();await Task.Delay(busy.Delay,clock,token);token.ThrowIfCancellationRequested();guard();}
   }
  },guard,ct);
  internal Task<Status> Initialize(Func<string> auth,Action guard,long original,long length,string digest,CancellationToken ct)=>JsonRequest<Status>(HttpMethod.Post,"attachments",auth,guard,new{originalCiphertextLength=original,ciphertextLength=length,sha256Hex=digest},ct);
- internal Task<Status> GetStatus(Func<string> auth,Action guard,string id,CancellationToken ct){Id(id);return JsonRequest<Status>(HttpMethod.Get,"attachments/"+id,auth,guard,null,ct);}
- internal Task<Status> Complete(Func<string> auth,Action guard,string id,CancellationToken ct){Id(id);return JsonRequest<Status>(HttpMethod.Post,"attachments/"+id+"/complete",auth,guard,new{},ct,AttachmentTimeouts.Complete);}
- internal Task<ConversationAttachmentGrant> Grant(Func<string> auth,Action guard,string cid,string id,CancellationToken ct){Id(cid);Id(id);return JsonRequest<ConversationAttachmentGrant>(HttpMethod.Post,"conversations/"+cid+"/attachments",auth,guard,new ShareAttachmentRequest(id),ct);}
+ internal Task<Status> GetStatus(Func<string> auth,Action guard,string id,CancellationToken ct){ValidateId(id);return JsonRequest<Status>(HttpMethod.Get,"attachments/"+id,auth,guard,null,ct);}
+ internal Task<Status> Complete(Func<string> auth,Action guard,string id,CancellationToken ct){ValidateId(id);return JsonRequest<Status>(HttpMethod.Post,"attachments/"+id+"/complete",auth,guard,new{},ct,AttachmentTimeouts.Complete);}
+ internal Task<ConversationAttachmentGrant> Grant(Func<string> auth,Action guard,string cid,string id,CancellationToken ct){ValidateId(cid);ValidateId(id);return JsonRequest<ConversationAttachmentGrant>(HttpMethod.Post,"conversations/"+cid+"/attachments",auth,guard,new ShareAttachmentRequest(id),ct);}
  internal static void ValidateStatus(Status status,string? expectedId,long length,string digest)
  {
   // Chunk count rounds up: a 9 MiB file gives (9 MiB + 4 MiB - 1) / 4 MiB = 3 chunks.
-  if(status is null)throw new IOException("Нет состояния файла");Id(status.UploadId);int expected=checked((int)((length+ChunkSize-1)/ChunkSize));
+  if(status is null)throw new IOException("Нет состояния файла");ValidateId(status.UploadId);int expected=checked((int)((length+ChunkSize-1)/ChunkSize));
   if((expectedId is not null&&status.UploadId!=expectedId)||status.State is not("uploading"or"complete")||status.CiphertextLength!=length||status.Sha256Hex!=digest||status.ChunkSize!=ChunkSize||status.ExpectedChunks!=expected||status.ExpiresAt<=DateTimeOffset.UtcNow||status.Chunks is null||status.Chunks.Count>expected)throw new IOException("Состояние файла не соответствует шифротексту");
   HashSet<int> seen=[];long total=0;
   // Every chunk is 4 MiB except the last, which holds the remainder; for 9 MiB the last chunk
   // (index 2) is 1 MiB.
-  foreach(var chunk in status.Chunks){int ready=chunk.Index==expected-1?(int)(length-(long)chunk.Index*ChunkSize):ChunkSize;if(chunk.Index<0||chunk.Index>=expected||!seen.Add(chunk.Index)||chunk.Length!=ready||!Digest(chunk.Sha256Hex))throw new IOException("Некорректный список блоков файла");total+=chunk.Length;}
+  foreach(var chunk in status.Chunks){int ready=chunk.Index==expected-1?(int)(length-(long)chunk.Index*ChunkSize):ChunkSize;if(chunk.Index<0||chunk.Index>=expected||!seen.Add(chunk.Index)||chunk.Length!=ready||!IsDigest(chunk.Sha256Hex))throw new IOException("Некорректный список блоков файла");total+=chunk.Length;}
   // ReceivedBytes must equal the listed chunk sizes, and a complete upload must list every chunk
   // and cover the whole length.
   if(total!=status.ReceivedBytes||status.State=="complete"&&(seen.Count!=expected||total!=length))throw new IOException("Некорректная длина загрузки");
@@ -145,7 +145,7 @@ sealed class AttachmentHttpTransport:IDisposable
       ct.ThrowIfCancellationRequested();guard();
      }finally{CryptographicOperations.ZeroMemory(bytes);}
     }catch(Exception error){primary=error;throw;}
-    finally{await CloseRangeResponse(null,response,primary);}
+    finally{await CloseResponse(null,response,primary);}
     break;
    }
    catch(KnownBusy busy) when(attempt<3&&!ct.IsCancellationRequested){retryDelay=busy.Delay;}
@@ -153,8 +153,8 @@ sealed class AttachmentHttpTransport:IDisposable
    ct.ThrowIfCancellationRequested();guard();
    // Server busy delay wins; otherwise the backoff is 250 ms after the first attempt and 1 s after
    // the second.
-   var ack=retryDelay??TimeSpan.FromMilliseconds(attempt==1?250:1000);
-   await Task.Delay(ack,clock,ct);ct.ThrowIfCancellationRequested();guard();
+   var delay=retryDelay??TimeSpan.FromMilliseconds(attempt==1?250:1000);
+   await Task.Delay(delay,clock,ct);ct.ThrowIfCancellationRequested();guard();
   }
  }
  internal async Task Upload(string stage,Status status,Func<string> auth,Action guard,Action<long> progress,CancellationToken ct)
@@ -265,16 +265,16 @@ sealed class AttachmentHttpTransport:IDisposable
      deadline.Token.ThrowIfCancellationRequested();guard();ct.ThrowIfCancellationRequested();if(Convert.ToHexStringLower(SHA256.HashData(buffer.AsSpan(0,part.Length)))!=part.Sha256Hex){denied=true;throw new CryptographicException("Digest диапазона не совпадает");}break;
     }
     catch(Exception error){primary=error;throw;}
-    finally{await CloseRangeResponse(input,response,primary);}
+    finally{await CloseResponse(input,response,primary);}
    }
    catch(KnownBusy busy) when(attempt<3&&!ct.IsCancellationRequested){retryDelay=busy.Delay;}
    catch(Exception error) when(!knownNonSuccess&&!denied&&attempt<3&&RetryableChunkFailure(error,deadline,ct)){ct.ThrowIfCancellationRequested();guard();}
    ct.ThrowIfCancellationRequested();guard();
-   var ack=retryDelay??TimeSpan.FromMilliseconds(attempt==1?250:1000);
-   await Task.Delay(ack,clock,ct);ct.ThrowIfCancellationRequested();guard();
+   var delay=retryDelay??TimeSpan.FromMilliseconds(attempt==1?250:1000);
+   await Task.Delay(delay,clock,ct);ct.ThrowIfCancellationRequested();guard();
   }
  }
- static async ValueTask CloseRangeResponse(Stream? input,HttpResponseMessage? response,Exception? primary)
+ static async ValueTask CloseResponse(Stream? input,HttpResponseMessage? response,Exception? primary)
  {
   Exception? cleanup=null;
   // Cleanup errors are captured rather than thrown so they never replace the exception that caused
