@@ -51,9 +51,9 @@ public sealed class AttachmentProgressCoalescer<T>(
             // raises the floor for later lower counts.
             lastObserved = stamp;
             if (lastPublished is { } released && released == stamp) return;
-            bool crossedBoundary = lastPublished is not {} portable ||
-                portable.TransferId != stamp.TransferId || portable.Stage != stamp.Stage ||
-                portable.TotalBytes != stamp.TotalBytes;
+            bool crossedBoundary = lastPublished is not {} published ||
+                published.TransferId != stamp.TransferId || published.Stage != stamp.Stage ||
+                published.TotalBytes != stamp.TotalBytes;
             // A negative total never counts as complete; with total 1000, a report of 1000 or more
             // bytes is forwarded at once.
             bool completed = stamp.TotalBytes >= 0 && stamp.BytesProcessed >= stamp.TotalBytes;
