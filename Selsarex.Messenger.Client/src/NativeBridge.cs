@@ -80,13 +80,13 @@ public sealed class NativeBridge(DeviceClient client, bool ownerMode, IUpdateAct
                     // Taken before syncing so a local change made during the sync still counts as
                     // changed even when SyncInbox itself reports none.
                     var before = client.DataRevision;
-                    var r = await client.SyncInbox(ct);
+                    var result = await client.SyncInbox(ct);
                     // Only a literal true turns call sync on; false, a missing key or any other
                     // type skips it, and calls comes back as null.
                     var syncCalls = request.Payload.TryGetProperty("includeCalls", out var includeCalls) && includeCalls.ValueKind == JsonValueKind.True;
                     // The inbox was just synced, so the call sync skips its own inbox pass.
                     var calls = syncCalls ? await client.SyncCalls(ct, syncInbox: false) : null;
-                    return new { received = r.Received, pendingContacts = r.PendingContacts, pendingSend = r.PendingSend, skippedUnsupported = r.SkippedUnsupported, changed = r.Changed || client.DataRevision != before, calls };
+                    return new { received = result.Received, pendingContacts = result.PendingContacts, pendingSend = result.PendingSend, skippedUnsupported = result.SkippedUnsupported, changed = result.Changed || client.DataRevision != before, calls };
                 }),
                 "listCalls" => DenyNativeOwner(() => client.ListCalls()),
                 "syncCalls" => await DenyNativeOwner(() => client.SyncCalls(ct, syncInbox: true)),
