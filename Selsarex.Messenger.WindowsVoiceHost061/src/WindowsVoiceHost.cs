@@ -509,12 +509,12 @@ public sealed class WindowsVoiceHost : IAsyncDisposable
         var current = running is not null ? phase : unsafeState ? "Faulted" : disposed || Volatile.Read(ref access).Closed ? "Closed" : !cleanup.IsCompleted ? "Stopping" : snapshot is null ? "Idle" : "Ready";
         var cid = snapshot?.Cid ?? running?.Cid;
         long bytes = snapshot?.Draft.Metadata.Bytes ?? 0;
-        bool canRecord = eligible && idle && snapshot is null, canStop = eligible && running?.Kind == Kind.Record,
-            canFinish = running is not null || snapshot is not null || !cleanup.IsCompleted, canSend = eligible && idle && snapshot is not null,
-            canPlayDraft = eligible && idle && snapshot is not null, canPlayCurrentChat = eligible && idle && snapshot is null,
-            hasMedia = running?.Kind is Kind.DraftPreview or Kind.Incoming;
-        return new VoiceHostStatus(current, cid, duration, bytes, canRecord, canStop, canFinish, canSend,
-            canPlayDraft, canPlayCurrentChat, hasMedia, failure);
+        bool canStart = eligible && idle && snapshot is null, canFinish = eligible && running?.Kind == Kind.Record,
+            canCancel = running is not null || snapshot is not null || !cleanup.IsCompleted, canPreview = eligible && idle && snapshot is not null,
+            canSend = eligible && idle && snapshot is not null, canPlay = eligible && idle && snapshot is null,
+            canStop = running?.Kind is Kind.DraftPreview or Kind.Incoming;
+        return new VoiceHostStatus(current, cid, duration, bytes, canStart, canFinish, canCancel, canPreview,
+            canSend, canPlay, canStop, failure);
     }
 
     public async ValueTask DisposeAsync()
