@@ -207,11 +207,11 @@ public sealed class VoiceRtcHandoff
                 // still holds owner.sync inside DrainAsync.
                 await Task.Yield();
                 using var deadline = new CancellationTokenSource(timeout);
-                var framework = nativeReturn();
+                var nativeTask = nativeReturn();
                 // Stored under the lock so NativeOperationsHaveReturned reports the actual native
                 // task, not just the nativeReturned flag.
-                lock (owner.sync) actualNativeReturn = framework;
-                await framework.WaitAsync(deadline.Token);
+                lock (owner.sync) actualNativeReturn = nativeTask;
+                await nativeTask.WaitAsync(deadline.Token);
                 NativeOperationsReturned();
                 // If no grant ever started, nothing was handed to the page, so no teardown request
                 // is sent and the handoff is acknowledged locally.
