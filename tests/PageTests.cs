@@ -64,7 +64,7 @@ public sealed class PageHost : IDisposable
     public void Dispose() { node.Kill(); node.Dispose(); }
 }
 
-/// <summary>Issue 15: the page prepares messaging by itself and syncs on its own, bob's page against alice's client.</summary>
+/// <summary>The page prepares messaging by itself and syncs on its own, bob's page against alice's client.</summary>
 public sealed class PageTests
 {
     /// <summary>Bob enrolls on his page, nothing more; alice finds him ready and starts a conversation with him.</summary>
