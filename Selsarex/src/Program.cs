@@ -809,7 +809,7 @@ internal class Program : System.Windows.Application
                             {
                                 applicationLocked = false,
                                 platform = "windows-x64",
-                                version = "0.6.3-beta",
+                                version = Selsarex.Messenger.ReleaseBuild063.ProductReleaseInfo.DisplayVersion,
                                 nativeCryptoAvailable = client?.NativeCryptoAvailable ?? false,
                                 state = client is null || client.IsLocked ? LockedState() : client.LocalState(false, true)
                             }, null, null, null);
@@ -894,7 +894,7 @@ internal class Program : System.Windows.Application
                                 reply = new NativeReply(request.Id, true,
                                     new
                                     {
-                                        started = true, delayMilliseconds = 5000,
+                                        started = true, delayMilliseconds = AlarmHoldCoordinator.HoldMilliseconds,
                                         armId = alarmHold.Start(passwordEpoch, client.CaptureUiVisibility(), AlarmMarks())
                                     }, null, null, null);
                         }

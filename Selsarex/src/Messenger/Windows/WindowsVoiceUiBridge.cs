@@ -180,7 +180,7 @@ internal sealed class WindowsVoiceUiBridge : IAsyncDisposable
             Fields(payload);
             // Capabilities are answered even in owner mode or without a host, so the interface can
             // learn that voice is unavailable.
-            return new { schema = 1, voiceAvailable = host is not null, container = "audio/wav", maxSeconds = 120, maxBytes = 5760044 };
+            return new { schema = 1, voiceAvailable = host is not null, container = "audio/wav", maxSeconds = 120, maxBytes = WindowsVoiceFiles.MaxDraftBytes };
         }
         if (ownerMode) throw new InvalidOperationException("Голосовые сообщения доступны в SELSAREX для переписки.");
         if (host is null)

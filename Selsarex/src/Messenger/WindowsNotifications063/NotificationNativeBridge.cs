@@ -35,8 +35,8 @@ public sealed class NotificationNativeBridge {
    string? selectedAfterReply=null;if(request.Action is "sendText" or "deleteMessageForBoth" or "messageDeleteAvailability" or "sendReply" or "startCall" or "deleteLocalMessage" or "setContactFolders" or "startConversation" or "confirmContact" or "acceptCall" or "rejectCall" or "endCall" or "resumeAttachment" or "setReaction" or "sendSticker" or "sendAnimation")client.InterruptMessagingWait();
    object? result;
    switch(request.Action){
-    case "ready":result=new{Owner=owner,AppVersion="0.6.3-beta",Crypto=client.NativeCryptoAvailable,State=(object)client.LocalState(false,true),Update=updates?.Status};break;
-    case "updateStatus":result=updates?.Status??new UpdateStatus("unconfigured","0.6.3",18,null,null,0,0,null,false);break;
+    case "ready":result=new{Owner=owner,AppVersion=ReleaseBuild063.ProductReleaseInfo.DisplayVersion,Crypto=client.NativeCryptoAvailable,State=(object)client.LocalState(false,true),Update=updates?.Status};break;
+    case "updateStatus":result=updates?.Status??new UpdateStatus("unconfigured",ReleaseBuild063.ProductReleaseInfo.NumericVersion,ReleaseBuild063.ProductReleaseInfo.VersionCode,null,null,0,0,null,false);break;
     case "getUpdatePreferences":Require(visibility);result=(updates??throw new InvalidOperationException("Служба обновлений не настроена.")).Preferences;break;
     case "setUpdatePreferences":{
      // Exactly the three keys allowMeteredDownload, autoDownload and autoInstall must be present,
@@ -134,7 +134,7 @@ public sealed class NotificationNativeBridge {
    if(!ignoresVisibility&&!client.CanPublishUi(visibility)){
     // A locked ready still reports owner mode and version so the interface can show its lock
     // screen without state.
-    if(request.Action=="ready")return new NativeReply(request.Id,true,new{Owner=owner,AppVersion="0.6.3-beta",Locked=new{Ok=true}},null,null,null);
+    if(request.Action=="ready")return new NativeReply(request.Id,true,new{Owner=owner,AppVersion=ReleaseBuild063.ProductReleaseInfo.DisplayVersion,Locked=new{Ok=true}},null,null,null);
     return new NativeReply(request.Id,false,null,"Приложение заблокировано.",null,null);
    }
    // Selection is forwarded only after the visibility check passed, and never in owner mode.
