@@ -981,7 +981,7 @@ internal class Program : System.Windows.Application
                                     // reply, then the pending flag is cleared.
                                     object? selected = selectedFilePending && selectedFile is { } s
                                         ? new { name = s.Name, length = s.Length, conversationId = s.ConversationId } : null;
-                                    reply = new NativeReply(request.Id, true, new { state = (object)client!.LocalState(false, true), selectedFile = selected }, null, null, null);
+                                    reply = new NativeReply(request.Id, true, new { state = client!.LocalState(false, true), selectedFile = selected }, null, null, null);
                                     selectedFilePending = false;
                                 }
                                 catch
@@ -1356,10 +1356,9 @@ internal class Program : System.Windows.Application
                     return new { locked = false, status = "cancelled", message = "Сначала завершите текущее подтверждение. Данные сохранены." };
                 var epoch = passwordEpoch;
                 var visibility = client.CaptureUiVisibility();
-                string reason = null!;
                 // BeginConfirmation returns null when the arm no longer matches the epoch,
                 // visibility or marks. reason then holds the text for the UI.
-                var lease = alarmHold.BeginConfirmation(armId, epoch, visibility, AlarmMarks(), out reason);
+                var lease = alarmHold.BeginConfirmation(armId, epoch, visibility, AlarmMarks(), out var reason);
                 if (lease is null)
                     return new { locked = false, status = "cancelled", message = reason };
                 bool purgeStarted = false;

@@ -35,7 +35,7 @@ public sealed class NotificationNativeBridge {
    string? selectedAfterReply=null;if(request.Action is "sendText" or "deleteMessageForBoth" or "messageDeleteAvailability" or "sendReply" or "startCall" or "deleteLocalMessage" or "setContactFolders" or "startConversation" or "confirmContact" or "acceptCall" or "rejectCall" or "endCall" or "resumeAttachment" or "setReaction" or "sendSticker" or "sendAnimation")client.InterruptMessagingWait();
    object? result;
    switch(request.Action){
-    case "ready":result=new{Owner=owner,AppVersion=ReleaseBuild063.ProductReleaseInfo.DisplayVersion,Crypto=client.NativeCryptoAvailable,State=(object)client.LocalState(false,true),Update=updates?.Status};break;
+    case "ready":result=new{Owner=owner,AppVersion=ReleaseBuild063.ProductReleaseInfo.DisplayVersion,Crypto=client.NativeCryptoAvailable,State=client.LocalState(false,true),Update=updates?.Status};break;
     case "updateStatus":result=updates?.Status??new UpdateStatus("unconfigured",ReleaseBuild063.ProductReleaseInfo.NumericVersion,ReleaseBuild063.ProductReleaseInfo.VersionCode,null,null,0,0,null,false);break;
     case "getUpdatePreferences":Require(visibility);result=(updates??throw new InvalidOperationException("Служба обновлений не настроена.")).Preferences;break;
     case "setUpdatePreferences":{
