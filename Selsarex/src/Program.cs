@@ -770,27 +770,27 @@ internal class Program : System.Windows.Application
                         LockIfDue();
                         voiceBridge?.Refresh();
                         PublishNotificationUi();
-                        var native = request.Action;
+                        var action = request.Action;
                         // These actions need the voice SDK released first. The preparation counter
                         // makes voice access report RTC as active until the finally at the end
                         // decrements it. Logout, erase and alarm completion also require the RTC
                         // core to confirm retirement, or they fail.
-                        if (native == "startCall" || native == "acceptCall"
-                            || native == "openRtcCall" || native == "logout" || native == "eraseLocal"
-                            || native == "alarmComplete")
+                        if (action == "startCall" || action == "acceptCall"
+                            || action == "openRtcCall" || action == "logout" || action == "eraseLocal"
+                            || action == "alarmComplete")
                         {
-                            if (native is "logout" or "eraseLocal" or "alarmComplete") notifications?.Revoke();
+                            if (action is "logout" or "eraseLocal" or "alarmComplete") notifications?.Revoke();
                             voiceCallPreparations++;
                             voiceCallSdkPrepared = true;
                             voiceBridge?.Refresh();
                             var currentVoice = voiceBridge;
                             if (currentVoice is not null)
                             {
-                                if (native is "logout" or "eraseLocal" or "alarmComplete") await currentVoice.CancelAsync();
+                                if (action is "logout" or "eraseLocal" or "alarmComplete") await currentVoice.CancelAsync();
                                 else await currentVoice.CancelForCallAsync();
                             }
                             voiceBridge?.Refresh();
-                            if (native is "logout" or "eraseLocal" or "alarmComplete" && rtcHost is not null)
+                            if (action is "logout" or "eraseLocal" or "alarmComplete" && rtcHost is not null)
                             {
                                 var coreToRetire = rtcHost;
                                 await coreToRetire.StopAsync(retire: false);
@@ -798,12 +798,12 @@ internal class Program : System.Windows.Application
                                     throw new InvalidOperationException("Возврат операций звонка не подтверждён. Закройте предварительную версию.");
                             }
                         }
-                        if (native == "alarmStart" || native == "alarmComplete")
+                        if (action == "alarmStart" || action == "alarmComplete")
                         {
                             voiceBridge?.Revoke();
                             notifications?.Revoke();
                         }
-                        if (native == "ready")
+                        if (action == "ready")
                         {
                             reply = new NativeReply(request.Id, true, new
                             {
@@ -814,7 +814,7 @@ internal class Program : System.Windows.Application
                                 state = client is null || client.IsLocked ? LockedState() : client.LocalState(false, true)
                             }, null, null, null);
                         }
-                        else if (native == "openRtcCall")
+                        else if (action == "openRtcCall")
                         {
                             if (client is null || client.IsLocked || !passwordVault!.IsUnlocked || passwordPending || autoLock!.IsBackground)
                                 throw new InvalidOperationException("Сначала откройте SELSAREX и примите звонок.");
@@ -866,17 +866,17 @@ internal class Program : System.Windows.Application
                             // turn it into an error if the UI state changed meanwhile.
                             reply = new NativeReply(request.Id, true, new { opened = true }, null, visibility, null);
                         }
-                        else if (native == "biometricStatus")
+                        else if (action == "biometricStatus")
                             reply = new NativeReply(request.Id, true, new { available = false, enabled = false, enrolled = false, reason = "В этой версии Windows вход по биометрии пока недоступен. Используйте пароль SELSAREX." }, null, null, null);
-                        else if (native is "enableBiometric" or "disableBiometric" or "unlockBiometric")
+                        else if (action is "enableBiometric" or "disableBiometric" or "unlockBiometric")
                             throw new InvalidOperationException("Защищённый биометрический вход Windows пока не поддерживается. Используйте пароль SELSAREX.");
-                        else if (native == "alarmBiometricStatus")
+                        else if (action == "alarmBiometricStatus")
                         {
                             var availability = await alarmBiometrics.AvailabilityAsync();
                             reply = new NativeReply(request.Id, true,
                                 new { available = availability.Available, reason = availability.Reason }, null, null, null);
                         }
-                        else if (native == "alarmStart")
+                        else if (action == "alarmStart")
                         {
                             // Any earlier arm is cancelled first, so at most one arm exists. An
                             // arm binds the epoch, the visibility snapshot and the mark
@@ -898,10 +898,10 @@ internal class Program : System.Windows.Application
                                         armId = alarmHold.Start(passwordEpoch, client.CaptureUiVisibility(), AlarmMarks())
                                     }, null, null, null);
                         }
-                        else if (native == "alarmCancel")
+                        else if (action == "alarmCancel")
                             reply = new NativeReply(request.Id, true,
                                 new { cancelled = alarmHold.Cancel(request.Payload.GetProperty("armId").GetString() ?? "") }, null, null, null);
-                        else if (native == "alarmComplete")
+                        else if (action == "alarmComplete")
                         {
                             // The id is captured before the long await. This reply always reports
                             // success at the transport level; the outcome object carries the real
@@ -911,11 +911,11 @@ internal class Program : System.Windows.Application
                                 request.Payload.GetProperty("armId").GetString() ?? "");
                             reply = new NativeReply(confirmationId, true, outcome, null, null, null);
                         }
-                        else if (native == "autoLockStatus")
+                        else if (action == "autoLockStatus")
                             reply = new NativeReply(request.Id, true,
                                 new { timeoutSeconds = autoLock!.Settings.TimeoutSeconds,
                                     availableSeconds = AutoLockSettings.AllowedTimeoutSeconds }, null, null, null);
-                        else if (native == "setAutoLock")
+                        else if (action == "setAutoLock")
                         {
                             if (client is null || client.IsLocked || !passwordVault!.IsUnlocked)
                                 throw new InvalidOperationException("Сначала войдите в приложение.");
@@ -929,16 +929,16 @@ internal class Program : System.Windows.Application
                             reply = new NativeReply(request.Id, true,
                                 new { timeoutSeconds = autoLock.Settings.TimeoutSeconds }, null, null, null);
                         }
-                        else if (native == "uiActivity")
+                        else if (action == "uiActivity")
                         {
                             autoLock!.Activity(); LockIfDue();
                             reply = new NativeReply(request.Id, true, new { }, null, null, null);
                         }
-                        else if (native == "refreshState" && client is null)
+                        else if (action == "refreshState" && client is null)
                             reply = new NativeReply(request.Id, true, LockedState(), null, null, null);
-                        else if (native == "lock")
+                        else if (action == "lock")
                         { Lock(); if (voiceBridge is not null) await voiceBridge.CancelAsync(); if (rtcHost is not null) await rtcHost.StopAsync(retire: false); reply = new NativeReply(request.Id, true, new { locked = true }, null, null, null); }
-                        else if (native == "unlock")
+                        else if (action == "unlock")
                         {
                             // Unlock: only one password prompt may be open at a time. The alarm
                             // hold, notifications and voice are revoked first, and passwordEpoch
@@ -993,7 +993,7 @@ internal class Program : System.Windows.Application
                             }
                             finally { passwordDialog = null; passwordPending = false; PublishNotificationUi(true); }
                         }
-                        else if (native == "changeAppPassword")
+                        else if (action == "changeAppPassword")
                         {
                             // Change is allowed only from an unlocked session with no other
                             // password prompt open.
@@ -1019,11 +1019,11 @@ internal class Program : System.Windows.Application
                             }
                             finally { passwordDialog = null; passwordPending = false; PublishNotificationUi(true); }
                         }
-                        else if (Selsarex.Messenger.Windows.WindowsVoiceUiBridge.Handles(native))
+                        else if (Selsarex.Messenger.Windows.WindowsVoiceUiBridge.Handles(action))
                         {
                             if (voiceBridge is null)
                             {
-                                if (native != "voiceCapabilities")
+                                if (action != "voiceCapabilities")
                                     throw new InvalidOperationException("Голосовые сообщения сейчас недоступны. Перезапустите предварительную версию и повторите действие.");
                                 reply = new NativeReply(request.Id, true, new { version = 1, available = false }, null, null, null);
                             }
@@ -1035,7 +1035,7 @@ internal class Program : System.Windows.Application
                                 object? result;
                                 // Voice sending counts as a file send, so it excludes other sends
                                 // and blocks updates while it runs.
-                                if (native is "voiceSend")
+                                if (action is "voiceSend")
                                 {
                                     if (sendingFile) throw new InvalidOperationException("Дождитесь текущей передачи файла.");
                                     sendingFile = true;
@@ -1050,17 +1050,17 @@ internal class Program : System.Windows.Application
                                     result = await voiceBridge.HandleAsync(request.Action, request.Payload);
                                 }
                                 reply = new NativeReply(request.Id, true, result, null,
-                                    native == "voiceCapabilities" ? null : visibility, null);
+                                    action == "voiceCapabilities" ? null : visibility, null);
                             }
                         }
-                        else if (native == "messageActionCapabilities")
+                        else if (action == "messageActionCapabilities")
                         {
                             if (client is null || client.IsLocked || !passwordVault!.IsUnlocked || passwordPending || autoLock!.IsBackground)
                                 throw new InvalidOperationException("Сначала откройте SELSAREX для переписки.");
                             reply = new NativeReply(request.Id, true,
                                 client.MessageActionCapabilities(nativeClipboardAvailable: true), null, client.CaptureUiVisibility(), null);
                         }
-                        else if (native == "copyMessageText")
+                        else if (action == "copyMessageText")
                         {
                             // The clipboard copy is given a freshness check, so text is not copied
                             // after a lock, a client change or a move to the background.
@@ -1071,7 +1071,7 @@ internal class Program : System.Windows.Application
                                 System.Windows.Clipboard.SetText);
                             reply = new NativeReply(request.Id, true, new { copied = true }, null, visibility, null);
                         }
-                        else if (native == "copy")
+                        else if (action == "copy")
                         {
                             if (client is null || client.IsLocked) throw new InvalidOperationException("Сначала войдите в приложение.");
                             var text = request.Payload.GetProperty("text").GetString() ?? "";
@@ -1086,7 +1086,7 @@ internal class Program : System.Windows.Application
                             System.Windows.Clipboard.SetText(text);
                             reply = new NativeReply(request.Id, true, new { }, null, null, null);
                         }
-                        else if (native == "pickFile")
+                        else if (action == "pickFile")
                         {
                             // Any pending messaging wait is interrupted so the modal picker does
                             // not sit behind it.
@@ -1129,7 +1129,7 @@ internal class Program : System.Windows.Application
                                 finally { stream?.Dispose(); }
                             }
                         }
-                        else if (native == "sendSelectedFile")
+                        else if (action == "sendSelectedFile")
                         {
                             client?.InterruptMessagingWait();
                             var cid = request.Payload.GetProperty("conversationId").GetString() ?? "";
@@ -1179,7 +1179,7 @@ internal class Program : System.Windows.Application
                             await updateSession!.PublishAsync();
                             if (error is not null) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(error).Throw();
                         }
-                        else if (native == "resumeAttachment")
+                        else if (action == "resumeAttachment")
                         {
                             client?.InterruptMessagingWait();
                             var currentClient = client;
@@ -1216,7 +1216,7 @@ internal class Program : System.Windows.Application
                             await updateSession!.PublishAsync();
                             if (error is not null) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(error).Throw();
                         }
-                        else if (native == "saveAttachment")
+                        else if (action == "saveAttachment")
                         {
                             client?.InterruptMessagingWait();
                             // Only one save may run at a time; a save can run alongside a send.
@@ -1262,7 +1262,7 @@ internal class Program : System.Windows.Application
                             await updateSession!.PublishAsync();
                             if (error is not null) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(error).Throw();
                         }
-                        else if (native == "eraseLocal")
+                        else if (action == "eraseLocal")
                         {
                             if (client is null || client.IsLocked)
                                 throw new InvalidOperationException("Сначала войдите в приложение.");
@@ -1289,14 +1289,14 @@ internal class Program : System.Windows.Application
                             try
                             {
                                 reply = await updateSession!.CoreRpcAsync(
-                                    native,
+                                    action,
                                     token => bridge!.Handle(value, token));
                             }
                             finally
                             {
                                 // Logout locks and drops the selected file even when the RPC
                                 // failed.
-                                if (native == "logout")
+                                if (action == "logout")
                                 {
                                     ClearSelectedFile();
                                     Lock(notify: false);
