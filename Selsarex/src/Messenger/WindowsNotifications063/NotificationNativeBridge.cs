@@ -91,13 +91,13 @@ public sealed class NotificationNativeBridge {
     case "syncInbox":{
      // The revision is read before syncing so Changed is also true when the sync altered data
      // without reporting it, for example 5 before and 6 after.
-     RequireLocal();long before=client.DataRevision;var synced=await SyncMessagesThenCalls(ct);
+     RequireLocal();long before=client.DataRevision;var synced=await SyncInbox(ct);
      // Calls are synced only when includeCalls is literally true; any other value, or no value,
      // leaves Calls null.
      IReadOnlyList<CallView>? calls=request.Payload.TryGetProperty("includeCalls",out var includeCalls)&&includeCalls.ValueKind==JsonValueKind.True?await client.SyncCalls(ct,false):null;
      result=new{synced.Received,synced.PendingContacts,synced.PendingSend,synced.SkippedUnsupported,Changed=synced.Changed||client.DataRevision!=before,Calls=calls};break;}
     case "listCalls":RequireLocal();result=client.ListCalls();break;
-    case "syncCalls":RequireLocal();await SyncMessagesThenCalls(ct);result=await client.SyncCalls(ct,false);break;
+    case "syncCalls":RequireLocal();await SyncInbox(ct);result=await client.SyncCalls(ct,false);break;
     case "startCall":RequireLocal();{string conversationId=Str(request,"conversationId");result=await client.StartCall(conversationId,request.Payload.GetProperty("video").GetBoolean(),ct);}break;
     case "acceptCall":RequireLocal();result=await client.AcceptCall(Str(request,"callId"),ct);break;
     case "rejectCall":RequireLocal();result=await client.RejectCall(Str(request,"callId"),ct);break;
@@ -143,11 +143,11 @@ public sealed class NotificationNativeBridge {
   }catch(Exception ex) when(ex is not OutOfMemoryException){
    // Attachment actions get their own wording so a cancelled or failed transfer reads as
    // resumable.
-   bool diagnostic=request?.Action is "attachmentInfo" or "attachmentTransfers" or "resumeAttachment" or "cancelAttachment" or "discardAttachment";
+   bool attachmentAction=request?.Action is "attachmentInfo" or "attachmentTransfers" or "resumeAttachment" or "cancelAttachment" or "discardAttachment";
    // Only InvalidOperationException and IOException messages reach the interface verbatim; other
    // exception types map to fixed wording, with AttachmentMediaPriorityException taking
    // precedence.
-   string error=ex is AttachmentMediaPriorityException message?message.Message:diagnostic?(ex is OperationCanceledException?"Передача файла приостановлена.":"Не удалось обработать вложение. Проверьте сеть и свободное место; незавершённую передачу можно повторить."):ex is HttpRequestException?"Не удалось подключиться к SELSAREX. Проверьте сеть.":ex is OperationCanceledException?"Операция отменена или сервер не ответил вовремя.":ex is JsonException?"Некорректный запрос приложения.":ex is InvalidOperationException or IOException?ex.Message:ex is ArgumentException?"Проверьте введённые данные.":"Не удалось выполнить действие.";
+   string error=ex is AttachmentMediaPriorityException priority?priority.Message:attachmentAction?(ex is OperationCanceledException?"Передача файла приостановлена.":"Не удалось обработать вложение. Проверьте сеть и свободное место; незавершённую передачу можно повторить."):ex is HttpRequestException?"Не удалось подключиться к SELSAREX. Проверьте сеть.":ex is OperationCanceledException?"Операция отменена или сервер не ответил вовремя.":ex is JsonException?"Некорректный запрос приложения.":ex is InvalidOperationException or IOException?ex.Message:ex is ArgumentException?"Проверьте введённые данные.":"Не удалось выполнить действие.";
    // If parsing failed, the request id is unknown and the reply uses 0.
    return new NativeReply(request?.Id??0,false,null,error,null,NativeFailureCode(ex));
   }
@@ -156,7 +156,7 @@ public sealed class NotificationNativeBridge {
  /// The inbox notifier performs the sync when present, so notifications observe it; otherwise the
  /// client syncs directly.
  /// </summary>
- Task<MessagingSyncResult> SyncMessagesThenCalls(CancellationToken token)=>inbox?.SyncInboxAsync(token)??client.SyncInbox(token);
+ Task<MessagingSyncResult> SyncInbox(CancellationToken token)=>inbox?.SyncInboxAsync(token)??client.SyncInbox(token);
  /// <summary>
  /// A JSON null string reads as empty; a missing property throws KeyNotFoundException and is
  /// reported through the generic message.
