@@ -153,7 +153,7 @@ internal sealed class WindowsVoiceUiBridge : IAsyncDisposable
         return true;
     }
 
-    private object Public(VoiceHostStatus value) => new
+    private object PageStatus(VoiceHostStatus value) => new
     {
         phase = rtcHandoff.IsQuarantined ? "Faulted"
             : rtcHandoff.IsBlocked ? "Stopping"
@@ -190,7 +190,7 @@ internal sealed class WindowsVoiceUiBridge : IAsyncDisposable
                 Fields(payload);
                 // Without a host, status still answers with every capability false and the startup
                 // failure code, instead of throwing.
-                return Public(new VoiceHostStatus(
+                return PageStatus(new VoiceHostStatus(
                     "Faulted",
                     null,
                     0,
@@ -212,7 +212,7 @@ internal sealed class WindowsVoiceUiBridge : IAsyncDisposable
         {
             case "voiceStatus":
                 Fields(payload);
-                return Public(host.Status());
+                return PageStatus(host.Status());
             case "voiceStart":
             {
                 Fields(payload, "conversationId");
@@ -263,6 +263,6 @@ internal sealed class WindowsVoiceUiBridge : IAsyncDisposable
             default:
                 throw new InvalidOperationException("Неизвестное действие голосового сообщения.");
         }
-        return Public(result);
+        return PageStatus(result);
     }
 }
