@@ -5,7 +5,7 @@
 // fingerprints it carries (and with them the media) are bound to the two devices of the call.
 const webview = window.chrome.webview;
 const $ = id => document.getElementById(id);
-const text = new TextEncoder();
+const encoder = new TextEncoder();
 let nonce = null, grant = null, key = null, pc = null, socket = null, stream = null, timer = 0, closed = false, lastActivity = 0;
 const status = value => { $('status').textContent = value; };
 const bytes = base64 => Uint8Array.from(atob(base64), c => c.charCodeAt(0));
@@ -47,8 +47,8 @@ async function join() {
 // Each side seals with its own identity as associated data, so a reflected frame fails to open.
 async function send(message) {
   const iv = crypto.getRandomValues(new Uint8Array(12));
-  const data = await crypto.subtle.encrypt({ name: 'AES-GCM', iv, additionalData: text.encode(grant.e2eeContext.expectedLocalIdentity) },
-    key, text.encode(JSON.stringify(message)));
+  const data = await crypto.subtle.encrypt({ name: 'AES-GCM', iv, additionalData: encoder.encode(grant.e2eeContext.expectedLocalIdentity) },
+    key, encoder.encode(JSON.stringify(message)));
   socket.send(JSON.stringify({ iv: base64(iv), data: base64(data) }));
 }
 
@@ -60,7 +60,7 @@ async function receive(data) {
     if (context.expectedLocalIdentity < context.expectedRemoteIdentity) { await pc.setLocalDescription(); await send({ description: pc.localDescription }); }
     return;
   }
-  const plain = await crypto.subtle.decrypt({ name: 'AES-GCM', iv: bytes(frame.iv), additionalData: text.encode(context.expectedRemoteIdentity) },
+  const plain = await crypto.subtle.decrypt({ name: 'AES-GCM', iv: bytes(frame.iv), additionalData: encoder.encode(context.expectedRemoteIdentity) },
     key, bytes(frame.data));
   const message = JSON.parse(new TextDecoder().decode(plain));
   if (message.description) {
