@@ -224,10 +224,10 @@ public sealed class WindowsNotificationSession : INativeInboxNotification
             var outer = CancellationTokenSource.CreateLinkedTokenSource(ct, lifetime.Token);
             // Epoch cancellation stops only notification delivery, not the authenticated inbox
             // sync.
-            var token = CancellationTokenSource.CreateLinkedTokenSource(outer.Token, notificationEpoch.Token);
+            var inner = CancellationTokenSource.CreateLinkedTokenSource(outer.Token, notificationEpoch.Token);
             // The pass starts on the thread pool, so its snapshot and the start of the server sync
             // never run under this lock.
-            var task = Task.Run(() => RunObservedAsync(outer, token));
+            var task = Task.Run(() => RunObservedAsync(outer, inner));
             operations.Add(task);
             // Removal runs on completion in any state, so ActiveOperations counts only live
             // passes.
