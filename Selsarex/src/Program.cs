@@ -534,7 +534,7 @@ internal class Program : System.Windows.Application
                     // session can be told apart.
                     notifications = new WindowsNotificationSession(next, ++notificationGeneration,
                         new WindowsGenericNotificationSink(WindowsNotificationApplication.Messenger));
-                    bridge = new NotificationNativeBridge(next, false, updates, notifications);
+                    bridge = new NotificationNativeBridge(next, OwnerMode, updates, notifications);
                     updateSession!.Reset();
                     voiceBridge?.Refresh();
                     PublishNotificationUi(true);
@@ -1066,7 +1066,7 @@ internal class Program : System.Windows.Application
                             // after a lock, a client change or a move to the background.
                             var anchor = client ?? throw new InvalidOperationException("Сначала войдите в приложение.");
                             var visibility = NativeMessageClipboard.Copy(
-                                anchor, false, request.Payload,
+                                anchor, OwnerMode, request.Payload,
                                 () => !closed && client == anchor && passwordVault!.IsUnlocked && !passwordPending && !autoLock!.IsBackground,
                                 System.Windows.Clipboard.SetText);
                             reply = new NativeReply(request.Id, true, new { copied = true }, null, visibility, null);
