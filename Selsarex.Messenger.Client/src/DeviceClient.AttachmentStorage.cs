@@ -12,7 +12,6 @@ using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
 using Selsarex.Messenger.FileCrypto;
 using Selsarex.Messenger;
-using Selsarex.Messenger;
 using Microsoft.Win32.SafeHandles;
 
 namespace Selsarex.Messenger.Client;

@@ -10,9 +10,7 @@ using System.Text;
 using System.Text.Unicode;
 using Selsarex.Messenger.FileCrypto;
 using Selsarex.Messenger;
-using Selsarex.Messenger;
 using Selsarex.Messenger.Crypto;
-using Selsarex.Messenger;
 using Selsarex.Messenger.Updates;
 
 namespace Selsarex.Messenger.Client;
