@@ -25,21 +25,21 @@ public sealed partial class DeviceClient : IDisposable
     {
         public Snapshot anchor;
         public MessagingLocalMessage message;
-        public (string Item1, SensitiveDescriptor Item2) content;
+        public (string UploadId, SensitiveDescriptor Descriptor) content;
         public SensitiveDescriptor descriptor;
-        public fp parent;
+        public AttachmentExportRequest request;
 
         internal void EnsureAttachmentPresent()
         {
             // The guard and the history read share one stateSync hold, so state cannot change
             // between them.
-            lock (parent.atf.stateSync)
+            lock (request.owner.stateSync)
             {
-                parent.atf.AttachmentGuard(anchor, message.ConversationId);
+                request.owner.AttachmentGuard(anchor, message.ConversationId);
                 // The attachment still counts as present only while history holds a "file" message
                 // with the same message id, conversation and uploadId. Deleting it or swapping its
                 // upload aborts the export.
-                if (!Prepared(parent.atf.Capture(false)).History.Any(x => x.MessageId == parent.messageId && x.ConversationId == message.ConversationId && x.Kind == "file" && x.Payload.GetProperty("uploadId").GetString() == content.Item1))
+                if (!Prepared(request.owner.Capture(false)).History.Any(x => x.MessageId == request.messageId && x.ConversationId == message.ConversationId && x.Kind == "file" && x.Payload.GetProperty("uploadId").GetString() == content.UploadId))
                 {
                     throw new AccessChangedException("Вложение удалено или изменено");
                 }
@@ -48,22 +48,22 @@ public sealed partial class DeviceClient : IDisposable
 
         internal bool IsAttachment(MessagingLocalMessage x)
         {
-            return x.MessageId == parent.messageId && x.ConversationId == message.ConversationId && x.Kind == "file" && x.Payload.GetProperty("uploadId").GetString() == content.Item1;
+            return x.MessageId == request.messageId && x.ConversationId == message.ConversationId && x.Kind == "file" && x.Payload.GetProperty("uploadId").GetString() == content.UploadId;
         }
 
         internal void Report(string stage,long bytes)
         {
-            parent.atf.ReportAttachment(anchor,message.ConversationId,parent.progress,new AttachmentTransferProgress(parent.messageId,stage,bytes,descriptor.CiphertextLength));
+            request.owner.ReportAttachment(anchor,message.ConversationId,request.progress,new AttachmentTransferProgress(request.messageId,stage,bytes,descriptor.CiphertextLength));
         }
 
         internal string Authorization()
         {
-            return parent.atf.AttachmentAuth(anchor, message.ConversationId);
+            return request.owner.AttachmentAuth(anchor, message.ConversationId);
         }
 
         internal string RefreshAuthorization()
         {
-            return parent.atf.AttachmentAuth(anchor, message.ConversationId);
+            return request.owner.AttachmentAuth(anchor, message.ConversationId);
         }
 
         internal void ReportDownloading(long bytes)
@@ -75,9 +75,9 @@ public sealed partial class DeviceClient : IDisposable
         {
             // The action runs inside the same lock, right after the context guard, so it never
             // sees state that changed after the check.
-            lock (parent.atf.stateSync)
+            lock (request.owner.stateSync)
             {
-                parent.atf.AttachmentContextGuard(anchor, message.ConversationId);
+                request.owner.AttachmentContextGuard(anchor, message.ConversationId);
                 action();
             }
         }

@@ -18,7 +18,7 @@ public sealed partial class DeviceClient
         IProgress<AttachmentTransferProgress>? progress, CancellationToken ct)
     {
         RequireId(messageId);
-        var scope = new AttachmentExportScope { parent = new fp { atf = this, messageId = messageId, progress = progress } };
+        var scope = new AttachmentExportScope { request = new AttachmentExportRequest { owner = this, messageId = messageId, progress = progress } };
         lock (stateSync)
         {
             scope.anchor = Capture(false);
@@ -26,7 +26,7 @@ public sealed partial class DeviceClient
             scope.message = Prepared(scope.anchor).History.SingleOrDefault(x => x.MessageId == messageId && x.Kind == "file")
                 ?? throw new InvalidOperationException("Вложение не найдено");
             scope.content = FileContent(scope.message.Payload);
-            scope.descriptor = scope.content.Item2;
+            scope.descriptor = scope.content.Descriptor;
         }
         using var descriptor = scope.descriptor;
         var cid = scope.message.ConversationId;
@@ -37,8 +37,8 @@ public sealed partial class DeviceClient
         var verified = StagePath(messageId, ".verified");
         if (!File.Exists(verified))
         {
-            var status = await transport.GetStatus(scope.Authorization, scope.EnsureAttachmentPresent, scope.content.Item1, ct);
-            AttachmentHttpTransport.ValidateStatus(status, scope.content.Item1, descriptor.CiphertextLength, descriptor.CiphertextSha256);
+            var status = await transport.GetStatus(scope.Authorization, scope.EnsureAttachmentPresent, scope.content.UploadId, ct);
+            AttachmentHttpTransport.ValidateStatus(status, scope.content.UploadId, descriptor.CiphertextLength, descriptor.CiphertextSha256);
             var encoded = descriptor.CopySensitiveBytes();
             AttachmentCacheBinding binding;
             try

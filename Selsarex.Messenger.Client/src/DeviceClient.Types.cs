@@ -22,9 +22,9 @@ public sealed partial class DeviceClient
     private sealed record WaitOperation(CancellationTokenSource Cancellation, long Epoch);
 
     /// <summary>What one attachment export works on: the client, the message and the progress sink.</summary>
-    private sealed class fp
+    private sealed class AttachmentExportRequest
     {
-        public DeviceClient atf = null!;
+        public DeviceClient owner = null!;
         public string messageId = "";
         public IProgress<AttachmentTransferProgress>? progress;
     }
