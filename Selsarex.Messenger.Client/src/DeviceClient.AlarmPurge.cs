@@ -303,7 +303,7 @@ public sealed partial class DeviceClient : IDisposable
             {
                 // Group id is decoded with a limit of 255 and the welcome with a limit of 32768.
                 // Both members are passed as the expected identities.
-                native.JoinGroup(Decode(conversation.GroupId, 255), Decode(chat.PendingWelcome.Ciphertext, 32768), new[] { NativeIdentity(conversation.Initiator), NativeIdentity(conversation.Recipient) });
+                native.JoinGroup(Decode(conversation.GroupId, MessagingLimits.MaximumGroupIdBytes), Decode(chat.PendingWelcome.Ciphertext, MessagingLimits.MaximumWireBytes), new[] { NativeIdentity(conversation.Initiator), NativeIdentity(conversation.Recipient) });
                 state = Remember(state, chat.PendingWelcome);
                 state = ReplaceChat(state, chat with { State = "ready", PendingWelcome = null }) with { NativeSnapshot = ExportMessaging(native) };
                 // The joined native state is committed before acks are flushed, so a failed flush

@@ -126,7 +126,7 @@ public sealed partial class DeviceClient
         if (conversation is null || conversation.ConversationId != conversationId || conversation.CreatedAt <= 0)
             throw new CryptographicException("Некорректная переписка");
         RequireId(conversation.WelcomeMessageId);
-        Decode(conversation.GroupId, 255);
+        Decode(conversation.GroupId, MessagingLimits.MaximumGroupIdBytes);
         var pair = new[] { conversation.Initiator, conversation.Recipient };
         if (!(pair[0] == state.OwnDevice && pair[1] == peer) && !(pair[0] == peer && pair[1] == state.OwnDevice) ||
             pair.Any(x => !MlsBindingProof.Verify(x.Binding, x.PublicKey)))

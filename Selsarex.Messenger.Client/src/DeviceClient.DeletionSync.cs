@@ -440,10 +440,10 @@ public sealed partial class DeviceClient : IDisposable
         if (state is null) return;
         if (state.Version != 1 || state.NativeSnapshot is null || state.NativeSnapshot.Length is < 1 or > MaxNativeSnapshot ||
             state.OwnDevice is null || state.Packages is null || state.Packages.Length > 16 ||
-            state.Chats is null || state.Chats.Length > 64 || state.PendingStarts is null ||
-            state.PendingStarts.Length > 64 || state.Outbox is null || state.Outbox.Length > 64 ||
-            state.History is null || state.History.Length > 10000 || state.Dedupe is null ||
-            state.Dedupe.Length > 4096 || state.PendingAcks is null || state.PendingAcks.Length > 4096 ||
+            state.Chats is null || state.Chats.Length > MaxChats || state.PendingStarts is null ||
+            state.PendingStarts.Length > MaxChats || state.Outbox is null || state.Outbox.Length > MaxOutbox ||
+            state.History is null || state.History.Length > MaxHistory || state.Dedupe is null ||
+            state.Dedupe.Length > MaxDedupe || state.PendingAcks is null || state.PendingAcks.Length > MaxDedupe ||
             state.HeldInbox?.Length > 64)
             throw new CryptographicException("Некорректное защищённое состояние переписки");
         ValidateAlarmState(state);

@@ -33,7 +33,7 @@ public sealed partial class DeviceClient : IDisposable
     // A stored hash must be exactly 64 lowercase hex characters, with no duplicates and at most
     // 10,000 entries. A null array counts as an empty list. Uppercase hex is rejected, so a hash
     // produced in another letter case would fail this check on load.
-    if (hashes.Length > 10_000 || hashes.Any(x => x is null || x.Length != 64 || x.Any(c => !(c is (>= '0' and <= '9') or (>= 'a' and <= 'f')))) || hashes.Distinct(StringComparer.Ordinal).Count() != hashes.Length) throw new CryptographicException("Некорректные локальные tombstones");
+    if (hashes.Length > MaxLocalTombstones || hashes.Any(x => x is null || x.Length != 64 || x.Any(c => !(c is (>= '0' and <= '9') or (>= 'a' and <= 'f')))) || hashes.Distinct(StringComparer.Ordinal).Count() != hashes.Length) throw new CryptographicException("Некорректные локальные tombstones");
   }
   private static string[] HideMessage(string[] hashes, string cid, string id)
   {
@@ -44,7 +44,7 @@ public sealed partial class DeviceClient : IDisposable
     if (hashes.Contains(hash, StringComparer.Ordinal)) return hashes;
     // At 10,000 entries no new hash is added, which keeps saved state within what ValidateHidden
     // accepts on the next load.
-    if (hashes.Length >= 10_000) throw new InvalidOperationException("Лимит локальных удалений заполнен.");
+    if (hashes.Length >= MaxLocalTombstones) throw new InvalidOperationException("Лимит локальных удалений заполнен.");
     return [.. hashes, hash];
   }
   public object MessageActionCapabilities(bool nativeClipboardAvailable = false)
@@ -127,7 +127,7 @@ public sealed partial class DeviceClient : IDisposable
   }
   public async Task<MessagingSendResult> SendReply(string conversationId, string targetMessageId, string text, string quote = null, CancellationToken ct = default)
   {
-    RequireId(conversationId); RequireId(targetMessageId); if (string.IsNullOrWhiteSpace(text) || StrictUtf8.GetByteCount(text) > 8192) throw new ArgumentException("Текст должен содержать от 1 до 8192 байт UTF-8");
+    RequireId(conversationId); RequireId(targetMessageId); if (string.IsNullOrWhiteSpace(text) || StrictUtf8.GetByteCount(text) > MessagingLimits.MaximumTextBytes) throw new ArgumentException("Текст должен содержать от 1 до 8192 байт UTF-8");
     using var timeout = MessagingTimeout(ct); await gate.WaitAsync(timeout.Token);
     try
     {

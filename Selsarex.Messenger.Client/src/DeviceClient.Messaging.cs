@@ -484,7 +484,7 @@ public sealed partial class DeviceClient
                 item.SenderDeviceId != chat.Peer.Binding.DeviceId || MessageHidden(state, item.ConversationId, item.MessageId))
                 throw new CryptographicException();
             using var native = MlsNativeClient.Import(state.NativeSnapshot);
-            using var message = native.Receive(Decode(chat.Conversation.GroupId, 255), Decode(item.Ciphertext, MessagingLimits.MaximumWireBytes));
+            using var message = native.Receive(Decode(chat.Conversation.GroupId, MessagingLimits.MaximumGroupIdBytes), Decode(item.Ciphertext, MessagingLimits.MaximumWireBytes));
             var next = Remember(state, item) with { NativeSnapshot = ExportMessaging(native) };
             if (message.Kind != MlsReceiveKind.Application) return next;
             if (!message.SenderCredential!.AsSpan().SequenceEqual(Decode(chat.Peer.Binding.Credential, 128))) throw new CryptographicException();
@@ -542,7 +542,7 @@ public sealed partial class DeviceClient
         var plaintext = JsonSerializer.SerializeToUtf8Bytes(new MessagingApplication(1, messageId, conversationId, kind, payload), ContentJson);
         if (plaintext.Length > MaxApplication) throw new InvalidOperationException("Сообщение слишком большое.");
         using var native = MlsNativeClient.Import(state.NativeSnapshot);
-        var wire = native.Encrypt(Decode(chat.Conversation.GroupId, 255), plaintext);
+        var wire = native.Encrypt(Decode(chat.Conversation.GroupId, MessagingLimits.MaximumGroupIdBytes), plaintext);
         state = state with
         {
             Outbox = [.. state.Outbox, new(new SendEnvelopeRequest(messageId, conversationId, Convert.ToBase64String(wire), MessagingNow + MessagingLimits.MaximumLifetimeSeconds))],

@@ -39,7 +39,7 @@ public sealed partial class DeviceClient
             ValidateAttachmentIdentity(anchor, conversationId);
             // The limit is checked before encryption to fail fast, and checked again after it
             // because another send may have filled the queue while this one was encrypting.
-            if (Transfers(Prepared(anchor)).Length >= 4)
+            if (Transfers(Prepared(anchor)).Length >= MaxAttachmentTransfers)
                 throw new InvalidOperationException("Очередь файлов заполнена");
             AttachmentStorage();
         }
@@ -75,7 +75,7 @@ public sealed partial class DeviceClient
                 AttachmentGuard(anchor, conversationId);
                 var current = Capture(allowLocked: false);
                 var state = Prepared(current);
-                if (Transfers(state).Length >= 4)
+                if (Transfers(state).Length >= MaxAttachmentTransfers)
                     throw new InvalidOperationException("Очередь файлов заполнена");
                 var transfer = new PendingAttachmentTransfer(
                     1, id, conversationId, id, secret,

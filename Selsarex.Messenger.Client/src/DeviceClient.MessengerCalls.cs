@@ -28,7 +28,7 @@ public sealed partial class DeviceClient
     static MessagingState PutCall(MessagingState state, PendingCall call)
     {
         var calls = Calls(state).Where(x => x.CallId != call.CallId).Append(call).ToArray();
-        while (calls.Length > 8)
+        while (calls.Length > MaxPendingCalls)
         {
             var remove = calls.FirstOrDefault(x => TerminalCall(x.State)) ??
                 calls.FirstOrDefault(x => x.State == "checking" && x.CallId != call.CallId) ??
@@ -41,7 +41,7 @@ public sealed partial class DeviceClient
     static void ValidateCalls(MessagingState state)
     {
         var calls = Calls(state);
-        if (calls.Length > 8 || calls.Select(x => x.CallId)
+        if (calls.Length > MaxPendingCalls || calls.Select(x => x.CallId)
             .Distinct(StringComparer.Ordinal).Count() != calls.Length)
             throw new CryptographicException("Некорректное состояние звонков");
         foreach (var call in calls)
@@ -98,7 +98,7 @@ public sealed partial class DeviceClient
     static MlsGroupStatus VerifyCallGroup(MlsNativeClient native, MessagingState state,
         MessagingChat chat, ulong? epoch = null)
     {
-        var group = native.GetStatus(Decode(chat.Conversation!.GroupId, 255));
+        var group = native.GetStatus(Decode(chat.Conversation!.GroupId, MessagingLimits.MaximumGroupIdBytes));
         var own = NativeIdentity(state.OwnDevice);
         var peer = NativeIdentity(chat.Peer);
         // The group must be active and hold exactly this device and the peer, each once, and match
@@ -123,8 +123,8 @@ public sealed partial class DeviceClient
             info.State is not ("ringing" or "expired" or "revoked" or "accepted" or
                 "rejected" or "ended" or "missed") || info.CreatedAt <= 0 ||
             info.CreatedAt > MessagingNow + 300 ||
-            info.RingExpiresAt != info.CreatedAt + 60 ||
-            info.ExpiresAt != info.CreatedAt + 7200 ||
+            info.RingExpiresAt != info.CreatedAt + CallLimits.RingSeconds ||
+            info.ExpiresAt != info.CreatedAt + CallLimits.MaximumCallSeconds ||
             info.State == "accepted" && (info.AcceptedAt is null || info.AcceptedAt < info.CreatedAt))
             throw new CryptographicException("Сервер изменил контекст звонка");
     }
@@ -206,7 +206,7 @@ public sealed partial class DeviceClient
                 RequireId(invite!.CallId); RequireId(messageId);
                 if (invite.Version != 1 || invite.ConversationId != conversationId ||
                     invite.CallerDeviceId != senderDeviceId || invite.CalleeDeviceId != own ||
-                    invite.Epoch > 9007199254740991UL || invite.RingExpiresAt != invite.CreatedAt + 60 ||
+                    invite.Epoch > 9007199254740991UL || invite.RingExpiresAt != invite.CreatedAt + CallLimits.RingSeconds ||
                     Calls(state).Any(x => x.CallId == invite.CallId)) return state;
                 return PutCall(state, new PendingCall(1, invite.CallId, conversationId, senderDeviceId, own,
                     invite.Video, invite.Epoch, "ringing", messageId, MessagingId(), invite.CreatedAt));
@@ -232,8 +232,8 @@ public sealed partial class DeviceClient
         return new CallView(call.CallId, call.ConversationId, state.Chats.Single(
             x => x.ConversationId == call.ConversationId).Peer.Binding.Username,
             call.Video, call.State, call.CalleeDeviceId == state.OwnDevice.Binding.DeviceId,
-            hasMedia, call.Info?.RingExpiresAt ?? call.CreatedAt + 60,
-            call.Info?.ExpiresAt ?? call.CreatedAt + 7200);
+            hasMedia, call.Info?.RingExpiresAt ?? call.CreatedAt + CallLimits.RingSeconds,
+            call.Info?.ExpiresAt ?? call.CreatedAt + CallLimits.MaximumCallSeconds);
     }
 
     public IReadOnlyList<CallView> ListCalls()

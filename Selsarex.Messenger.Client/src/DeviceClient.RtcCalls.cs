@@ -300,7 +300,7 @@ public sealed partial class DeviceClient : IDisposable
                 // The 32-byte media key is exported from the group secret, bound to this call
                 // through the exporter context and label. The group is verified again at the
                 // current epoch first.
-                using var exported = mls.ExportSecret(Decode(chat.Conversation.GroupId, 255), MediaExporterLabel, innerContext, 32);
+                using var exported = mls.ExportSecret(Decode(chat.Conversation.GroupId, MessagingLimits.MaximumGroupIdBytes), MediaExporterLabel, innerContext, 32);
                 key = exported.CopySensitiveBytes();
             }
             finally { CryptographicOperations.ZeroMemory(innerContext); }
@@ -350,7 +350,7 @@ public sealed partial class DeviceClient : IDisposable
                         writer.WriteBoolean("video", call.Video); writer.WriteNumber("expiresAt", context.Lease.ExpiresAt);
                         // If no server expiry is known, the call expiry falls back to creation
                         // time plus 7200 seconds; for example, 1000 gives 8200.
-                        writer.WriteNumber("callExpiresAt", call.Info?.ExpiresAt ?? call.CreatedAt + 7200);
+                        writer.WriteNumber("callExpiresAt", call.Info?.ExpiresAt ?? call.CreatedAt + CallLimits.MaximumCallSeconds);
                         writer.WriteStartObject("e2eeContext"); writer.WriteBoolean("verified", true); writer.WriteString("conversationId", call.ConversationId); writer.WriteString("callId", call.CallId); writer.WriteNumber("epoch", call.Epoch);
                         writer.WriteString("expectedLocalIdentity", context.Lease.DeviceId); writer.WriteString("expectedRemoteIdentity", context.Lease.DeviceId == call.CallerDeviceId ? call.CalleeDeviceId : call.CallerDeviceId);
                         writer.WriteEndObject();
@@ -447,7 +447,7 @@ public sealed partial class DeviceClient : IDisposable
             if (message == null || message.Kind != "text") throw new InvalidOperationException("Текст сообщения больше недоступен.");
             var text = message.Payload.GetProperty("text").GetString() ?? throw new InvalidOperationException("Текст сообщения отсутствует.");
             // Only non-empty texts of up to 8192 strict-UTF-8 bytes are copied.
-            if (text.Length == 0 || StrictUtf8.GetByteCount(text) > 8192) throw new ArgumentException("Некорректный текст сообщения.");
+            if (text.Length == 0 || StrictUtf8.GetByteCount(text) > MessagingLimits.MaximumTextBytes) throw new ArgumentException("Некорректный текст сообщения.");
             if (selection != null)
             {
                 // A selection must be a non-empty exact ordinal substring of the current text,

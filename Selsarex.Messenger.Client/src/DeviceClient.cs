@@ -168,12 +168,12 @@ public sealed partial class DeviceClient : IDisposable
             var id = chat.Conversation?.GroupId ?? chat.PendingCreate?.GroupId;
             if (id != null)
             {
-                var group = Decode(id, 255);
+                var group = Decode(id, MessagingLimits.MaximumGroupIdBytes);
                 // A chat still awaiting contact has its pending welcome joined first, so the
                 // native group exists and ForgetGroup can drop its key material.
                 if (chat.State == "pending-contact" && chat.PendingWelcome is { } pending &&
                     chat.Conversation is { } c)
-                    core.JoinGroup(group, Decode(pending.Ciphertext, 32768),
+                    core.JoinGroup(group, Decode(pending.Ciphertext, MessagingLimits.MaximumWireBytes),
                     [NativeIdentity(c.Initiator), NativeIdentity(c.Recipient)]);
                 core.ForgetGroup(group);
             }
