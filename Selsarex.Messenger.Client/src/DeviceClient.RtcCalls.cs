@@ -309,8 +309,7 @@ public sealed partial class DeviceClient : IDisposable
                 // This runs a final time under stateSync so that no lock or invalidation slips in
                 // between the check and handing over the key.
                 CheckRtcTicket(ticket, true);
-                SensitiveRtcJoinContext resulting;
-                resulting = new SensitiveRtcJoinContext(this, ticket, call, lease, key);
+                var resulting = new SensitiveRtcJoinContext(this, ticket, call, lease, key);
                 lock (callSync) { rtcContexts.Add(resulting); }
                 // Ownership of the key moves to the context; nulling it stops the finally block
                 // from zeroing bytes the context now holds.
