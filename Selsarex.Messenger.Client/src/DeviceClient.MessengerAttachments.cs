@@ -203,7 +203,7 @@ public sealed partial class DeviceClient
                     transfer.UploadId, ct);
                 AttachmentGuard(anchor, cid);
             }
-            catch (AttachmentHttpTransport.Failure ack) when (ack.Code == "NOT_FOUND")
+            catch (AttachmentHttpTransport.Failure failure) when (failure.Code == "NOT_FOUND")
             {
                 AttachmentGuard(anchor, cid);
             }
@@ -324,32 +324,32 @@ public sealed partial class DeviceClient
         CancellationToken ct = default)
     {
         string clear = StagePath(messageId, ".clear");
-        string encrypted = StagePath(messageId, ".export");
+        string export = StagePath(messageId, ".export");
         try
         {
             var local = await DecryptMessageToFile(messageId, clear, progress, ct);
             AttachmentGuard(local.Session, local.Conversation);
             return await ExportToDestination(destination, local.Message.FileName!, clear,
                 local.Message.ContentLength!.Value, local.Message.ContentSha256!,
-                encrypted, progress, ct);
+                export, progress, ct);
         }
         finally
         {
-            CleanupAttachmentExport(clear, encrypted);
+            CleanupAttachmentExport(clear, export);
         }
     }
 
     /// <summary>
-    /// The nested finally means the encrypted stage is still attempted when deleting the clear one
+    /// The nested finally means the export stage is still attempted when deleting the clear one
     /// throws an exception other than the two that are caught.
     /// </summary>
-    private static void CleanupAttachmentExport(string clear, string encrypted)
+    private static void CleanupAttachmentExport(string clear, string export)
     {
         try { if (File.Exists(clear)) File.Delete(clear); }
         catch (IOException) { } catch (UnauthorizedAccessException) { }
         finally
         {
-            try { if (File.Exists(encrypted)) File.Delete(encrypted); }
+            try { if (File.Exists(export)) File.Delete(export); }
             catch (IOException) { } catch (UnauthorizedAccessException) { }
         }
     }
