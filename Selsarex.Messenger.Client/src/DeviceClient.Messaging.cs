@@ -117,7 +117,7 @@ public sealed partial class DeviceClient
         {
             var snapshot = Capture(false);
             RequireMessaging(snapshot);
-            snapshot = await EnsureErasureState(snapshot, timeout.Token);
+            snapshot = await EnsureMessagingState(snapshot, timeout.Token);
             var pool = ReadMessaging<KeyPackagePoolStatus>(await RequestSnapshot(snapshot, "GET", "key-packages", null, true, false, timeout.Token));
             snapshot = await PublishPackages(snapshot, pool, timeout.Token);
             CheckSnapshot(snapshot, false);

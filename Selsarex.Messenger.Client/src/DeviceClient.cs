@@ -332,7 +332,7 @@ public sealed partial class DeviceClient : IDisposable
         }
         return snapshot;
     }
-    private async Task<Snapshot> EnsureErasureState(Snapshot snapshot, CancellationToken ct)
+    private async Task<Snapshot> EnsureMessagingState(Snapshot snapshot, CancellationToken ct)
     {
         // Messaging state is created once; an existing state is returned unchanged.
         if (snapshot.Identity.MessagingState != null) return snapshot;
