@@ -270,9 +270,8 @@ public sealed partial class DeviceClient : IDisposable
             snapshot, "GET", "erasures", null, true, false, ct));
         // At most 8 items per batch bounds the work done per sync.
         if (batch.Items == null || batch.Items.Count > 8) throw new IOException("Некорректная очередь удаления");
-        foreach (var item in batch.Items)
+        foreach (var command in batch.Items)
         {
-            var command = item;
             RequireId(command.EventId); RequireId(command.ConversationId); RequireId(command.SenderDeviceId);
             RequireId(command.RecipientDeviceId);
             var state = Prepared(snapshot);
