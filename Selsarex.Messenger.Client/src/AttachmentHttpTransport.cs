@@ -196,7 +196,7 @@ sealed class AttachmentHttpTransport:IDisposable
      },guard,stop.Token);
     }
    }
-   catch(Exception error){await stop.CancelAsync();throw;}
+   catch(Exception){await stop.CancelAsync();throw;}
   }
   // Two workers run in parallel; the stream position is reset because the first hash pass left it
   // at the end.
@@ -230,7 +230,7 @@ sealed class AttachmentHttpTransport:IDisposable
      },guard,stop.Token);
     }
    }
-   catch(Exception x){await stop.CancelAsync();throw;}
+   catch(Exception){await stop.CancelAsync();throw;}
   };
   // Each range is checked on arrival, but the assembled file is also verified against the whole
   // digest.
