@@ -550,11 +550,11 @@ public sealed partial class DeviceClient : IDisposable
                 // Any missing field or unreadable file counts as not current, which lets the sweep
                 // purge the cache.
                 var first = root.GetProperty("FirstReceiptAt").GetInt64();
-                var lastActivity = root.GetProperty("LocalNotAfter").GetInt64();
+                var notAfter = root.GetProperty("LocalNotAfter").GetInt64();
                 var binding = root.GetProperty("Binding");
                 return AttachmentPartialCache.LocalLifetimeCurrent(
                     first,
-                    lastActivity,
+                    notAfter,
                     binding.GetProperty("ExpiresAt").GetInt64());
             }
             finally
