@@ -104,14 +104,14 @@ public sealed partial class DeviceClient : IDisposable
             lock (stateSync)
             {
                 CheckAlarmTicket(ticket);
-                var key = vault.Read() ?? throw new CryptographicException("Ключ устройства отсутствует");
+                var stored = vault.Read() ?? throw new CryptographicException("Ключ устройства отсутствует");
                 try
                 {
-                    snapshot = new Snapshot(ReadIdentity(key), generation, visibility);
+                    snapshot = new Snapshot(ReadIdentity(stored), generation, visibility);
                 }
                 finally
                 {
-                    CryptographicOperations.ZeroMemory(key);
+                    CryptographicOperations.ZeroMemory(stored);
                 }
                 previousNative = snapshot.Identity.MessagingState?.NativeSnapshot;
                 // Checked again before leaving the lock, so a ticket invalidated while the key was
