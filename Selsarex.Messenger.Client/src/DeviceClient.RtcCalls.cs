@@ -240,7 +240,7 @@ public sealed partial class DeviceClient : IDisposable
     {
         lock (callSync) { ticket.Invalid = true; rtcTickets.Remove(ticket); }
     }
-    private static void RtcDocument(string document, string nonce, RtcPageTicket ticket)
+    private static void CheckRtcDocument(string document, string nonce, RtcPageTicket ticket)
     {
         // The nonce must be exactly 64 characters and match the ticket's; the length check runs
         // before FixedTimeEquals, which compares same-sized buffers.
@@ -265,7 +265,7 @@ public sealed partial class DeviceClient : IDisposable
     public async Task<SensitiveRtcJoinContext> RedeemRtcPageTicket(
         RtcPageTicket ticket, string verifiedDocumentUri, string handshakeNonce, CancellationToken ct = default)
     {
-        RtcDocument(verifiedDocumentUri, handshakeNonce, ticket);
+        CheckRtcDocument(verifiedDocumentUri, handshakeNonce, ticket);
         using var mediaPriority = PrepareCallAttachmentPriority(ct);
         using var budget = MessagingTimeout(ct);
         await gate.WaitAsync(budget.Token);
@@ -323,7 +323,7 @@ public sealed partial class DeviceClient : IDisposable
         SensitiveRtcJoinContext context, string document, string nonce, Action<ReadOnlyMemory<byte>> delivery)
     {
         ArgumentNullException.ThrowIfNull(delivery);
-        RtcDocument(document, nonce, context.Ticket);
+        CheckRtcDocument(document, nonce, context.Ticket);
         lock (stateSync)
         {
             CheckRtcTicket(context.Ticket, true);
