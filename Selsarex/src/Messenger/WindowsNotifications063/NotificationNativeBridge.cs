@@ -37,12 +37,12 @@ public sealed class NotificationNativeBridge {
    switch(request.Action){
     case "ready":result=new{Owner=owner,AppVersion=ReleaseBuild063.ProductReleaseInfo.DisplayVersion,Crypto=client.NativeCryptoAvailable,State=client.LocalState(false,true),Update=updates?.Status};break;
     case "updateStatus":result=updates?.Status??new UpdateStatus("unconfigured",ReleaseBuild063.ProductReleaseInfo.NumericVersion,ReleaseBuild063.ProductReleaseInfo.VersionCode,null,null,0,0,null,false);break;
-    case "getUpdatePreferences":Require(visibility);result=(updates??throw new InvalidOperationException("Служба обновлений не настроена.")).Preferences;break;
+    case "getUpdatePreferences":RequirePublishable(visibility);result=(updates??throw new InvalidOperationException("Служба обновлений не настроена.")).Preferences;break;
     case "setUpdatePreferences":{
      // Exactly the three keys allowMeteredDownload, autoDownload and autoInstall must be present,
      // compared ordinally after sorting; a missing, extra or differently cased key is rejected
      // before any value is read.
-     Require(visibility);var names=request.Payload.EnumerateObject().Select(x=>x.Name).ToArray();if(names.Length!=3||!names.Order(StringComparer.Ordinal).SequenceEqual(new[]{"allowMeteredDownload","autoDownload","autoInstall"}))throw new InvalidOperationException("Некорректные настройки обновления.");
+     RequirePublishable(visibility);var names=request.Payload.EnumerateObject().Select(x=>x.Name).ToArray();if(names.Length!=3||!names.Order(StringComparer.Ordinal).SequenceEqual(new[]{"allowMeteredDownload","autoDownload","autoInstall"}))throw new InvalidOperationException("Некорректные настройки обновления.");
      var actions=updates??throw new InvalidOperationException("Служба обновлений не настроена.");
      result=await actions.SetPreferencesAsync(new UpdatePreferences(request.Payload.GetProperty("autoDownload").GetBoolean(),request.Payload.GetProperty("autoInstall").GetBoolean(),request.Payload.GetProperty("allowMeteredDownload").GetBoolean()),ct);break;}
     case "checkUpdate":result=await (updates??throw new InvalidOperationException("Служба обновлений не настроена.")).CheckAsync(ct);break;
@@ -68,7 +68,7 @@ public sealed class NotificationNativeBridge {
     case "sendText":RequireLocal();result=await client.SendText(Str(request,"conversationId"),Str(request,"text"),ct);break;
     case "messageActionCapabilities":RequireLocal();result=client.MessageActionCapabilities(false);break;
     // A missing or JSON null quote both send no quote.
-    case "sendReply":RequireLocal();result=await client.SendReply(Str(request,"conversationId"),Str(request,"targetMessageId"),Str(request,"text"),request.Payload.TryGetProperty("quote",out var q)&&q.ValueKind!=JsonValueKind.Null?q.GetString():null,ct);break;
+    case "sendReply":RequireLocal();result=await client.SendReply(Str(request,"conversationId"),Str(request,"targetMessageId"),Str(request,"text"),request.Payload.TryGetProperty("quote",out var quote)&&quote.ValueKind!=JsonValueKind.Null?quote.GetString():null,ct);break;
     case "messageDeleteAvailability":RequireLocal();result=await client.MessageDeleteAvailability(Str(request,"conversationId"),ct);break;
     case "deleteMessageForBoth":RequireLocal();result=await client.DeleteMessageForBoth(Str(request,"conversationId"),Str(request,"messageId"),ct);break;
     case "messageDeletionStatus":RequireLocal();result=await client.MessageDeletionStatus(Str(request,"conversationId"),Str(request,"eventId"),ct);break;
@@ -168,7 +168,7 @@ public sealed class NotificationNativeBridge {
  /// Rejects the request unless the UI captured at the start is still publishable, before any update
  /// settings are read or changed.
  /// </summary>
- void Require(long visibility){
+ void RequirePublishable(long visibility){
   if(!client.CanPublishUi(visibility))throw new InvalidOperationException("Сначала войдите в приложение.");
  }
 }
