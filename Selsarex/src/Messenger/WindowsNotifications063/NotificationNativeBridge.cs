@@ -79,7 +79,7 @@ public sealed class NotificationNativeBridge {
     case "getReactions":RequireLocal();result=client.GetReactions(Str(request,"conversationId"));break;
     // A JSON null emoji clears the reaction; the emoji property must still be present, otherwise
     // GetProperty throws.
-    case "setReaction":RequireLocal();{string conversationId=Str(request,"conversationId");string targetMessageId=Str(request,"targetMessageId");result=await client.SetReaction(conversationId,targetMessageId,request.Payload.GetProperty("emoji").ValueKind==JsonValueKind.Null?null:Str(request,"emoji"),ct);}break;
+    case "setReaction":RequireLocal();result=await client.SetReaction(Str(request,"conversationId"),Str(request,"targetMessageId"),request.Payload.GetProperty("emoji").ValueKind==JsonValueKind.Null?null:Str(request,"emoji"),ct);break;
     case "richMediaCatalog":RequireLocal();result=DeviceClient.GetRichMediaCatalog();break;
     case "sendSticker":RequireLocal();result=await client.SendSticker(Str(request,"conversationId"),Str(request,"pack"),Str(request,"item"),ct);break;
     case "sendAnimation":RequireLocal();result=await client.SendAnimation(Str(request,"conversationId"),Str(request,"pack"),Str(request,"item"),ct);break;
@@ -98,7 +98,7 @@ public sealed class NotificationNativeBridge {
      result=new{synced.Received,synced.PendingContacts,synced.PendingSend,synced.SkippedUnsupported,Changed=synced.Changed||client.DataRevision!=before,Calls=calls};break;}
     case "listCalls":RequireLocal();result=client.ListCalls();break;
     case "syncCalls":RequireLocal();await SyncInbox(ct);result=await client.SyncCalls(ct,false);break;
-    case "startCall":RequireLocal();{string conversationId=Str(request,"conversationId");result=await client.StartCall(conversationId,request.Payload.GetProperty("video").GetBoolean(),ct);}break;
+    case "startCall":RequireLocal();result=await client.StartCall(Str(request,"conversationId"),request.Payload.GetProperty("video").GetBoolean(),ct);break;
     case "acceptCall":RequireLocal();result=await client.AcceptCall(Str(request,"callId"),ct);break;
     case "rejectCall":RequireLocal();result=await client.RejectCall(Str(request,"callId"),ct);break;
     case "endCall":RequireLocal();result=await client.EndCall(Str(request,"callId"),ct);break;
@@ -120,8 +120,8 @@ public sealed class NotificationNativeBridge {
     case "logout":await client.Logout(ct);result=new{Ok=true};break;
     case "ownerStatus":RequireOwner();result=await client.OwnerStatus(ct);break;
     case "ownerInvites":RequireOwner();result=await client.OwnerInvites(ct);break;
-    case "ownerMembers":RequireOwner();{string? after=request.Payload.TryGetProperty("after",out var afterElement)?afterElement.GetString():null;result=await client.OwnerMembers(after,request.Payload.TryGetProperty("limit",out var memberLimit)?memberLimit.GetInt32():50,ct);}break;
-    case "issueInvite":RequireOwner();{int uses=request.Payload.GetProperty("uses").GetInt32();result=await client.IssueInvite(uses,request.Payload.GetProperty("hours").GetInt32(),ct);}break;
+    case "ownerMembers":RequireOwner();result=await client.OwnerMembers(request.Payload.TryGetProperty("after",out var afterElement)?afterElement.GetString():null,request.Payload.TryGetProperty("limit",out var memberLimit)?memberLimit.GetInt32():50,ct);break;
+    case "issueInvite":RequireOwner();result=await client.IssueInvite(request.Payload.GetProperty("uses").GetInt32(),request.Payload.GetProperty("hours").GetInt32(),ct);break;
     case "pairOwner":RequireOwner();result=await client.PairOwner(ct);break;
     case "checkOwnerPairing":RequireOwner();result=await client.CheckOwnerPairing(ct);break;
     case "resetOwnerPairing":RequireOwner();client.ResetOwnerPairing();result=client.LocalState(false,false);break;
