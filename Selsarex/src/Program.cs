@@ -433,7 +433,7 @@ internal class Program : System.Windows.Application
             // file transfers, the alarm hold and its biometrics, and open dialogs. fileLifetime is
             // replaced rather than only cancelled, so later transfers get a live token while
             // earlier ones stay cancelled.
-            void RevokeLocalTransferOperations(bool revokeNotificationSelection = true)
+            void RevokeSessionOperations(bool revokeNotificationSelection = true)
             {
                 // AppBackground passes false so that a pending notification selection survives
                 // minimising.
@@ -455,7 +455,7 @@ internal class Program : System.Windows.Application
             // unlock reply can offer it again.
             void Lock(bool notify = true)
             {
-                RevokeLocalTransferOperations();
+                RevokeSessionOperations();
                 client?.Lock();
                 passwordVault!.Lock();
                 if (!selectedFilePending)
@@ -736,7 +736,7 @@ internal class Program : System.Windows.Application
                     }
                     client?.SetMessagingWaitNativeForeground(false);
                     autoLock!.Background();
-                    RevokeLocalTransferOperations(revokeNotificationSelection: false);
+                    RevokeSessionOperations(revokeNotificationSelection: false);
                     LockIfDue();
                 }));
             }
@@ -1279,7 +1279,7 @@ internal class Program : System.Windows.Application
                                 throw new InvalidOperationException("Приложение заблокировано. Подтвердите действие заново.");
                             // Transfers are revoked before the erase; the selected file is dropped
                             // after.
-                            RevokeLocalTransferOperations(); client.EraseLocal(); ClearSelectedFile();
+                            RevokeSessionOperations(); client.EraseLocal(); ClearSelectedFile();
                             reply = new NativeReply(request.Id, true, new { erased = true }, null, null, null);
                         }
                         else if (client is null || bridge is null || client.IsLocked)
