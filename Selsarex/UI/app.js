@@ -233,7 +233,7 @@ function showCalls(list) {
 }
 
 // Payloads of the buttons marked with data-act; actions not listed here send {}.
-const cid = () => ({ conversationId: chat || "" });
+const chatPayload = () => ({ conversationId: chat || "" });
 const payloads = {
   enroll: () => ({ username: $("username").value, invite: $("invite").value }),
   setUpdatePreferences: () => ({ autoDownload: $("autoDownload").checked, autoInstall: $("autoInstall").checked, allowMeteredDownload: $("allowMeteredDownload").checked }),
@@ -247,8 +247,8 @@ const payloads = {
   setAlarmChats: () => ({ conversationIds: [...document.querySelectorAll("#chats input:checked")].map(x => x.dataset.cid) }),
   sendText: () => ({ conversationId: chat || "", text: $("text").value }),
   sendReply: () => ({ conversationId: chat || "", targetMessageId: replyTo || "", text: $("text").value, quote: $("quote").value || null }),
-  getReactions: cid, messageDeleteAvailability: cid, pickFile: cid, sendSelectedFile: cid,
-  voiceStart: cid, voicePreview: cid, voiceFinish: cid, voiceSend: cid,
+  getReactions: chatPayload, messageDeleteAvailability: chatPayload, pickFile: chatPayload, sendSelectedFile: chatPayload,
+  voiceStart: chatPayload, voicePreview: chatPayload, voiceFinish: chatPayload, voiceSend: chatPayload,
   messageDeletionStatus: () => ({ conversationId: chat || "", eventId: $("eventId").value }),
   sendSticker: () => ({ conversationId: chat || "", pack: $("pack").value, item: $("item").value }),
   sendAnimation: () => ({ conversationId: chat || "", pack: $("pack").value, item: $("item").value }),
