@@ -136,10 +136,10 @@ public sealed class NotificationForeground
     private void Trim()
     {
         // Iterates over a copy because entries are removed from the dictionary inside the loop.
-        SeenEntry[] unprotected = this.seen.Values.ToArray();
-        for (int index = 0; index < unprotected.Length; index++)
+        SeenEntry[] entries = this.seen.Values.ToArray();
+        for (int index = 0; index < entries.Length; index++)
         {
-            SeenEntry row = unprotected[index];
+            SeenEntry row = entries[index];
             // An id is kept while a completion still holds a reservation on it or it is in the
             // latest snapshot, so it is not alerted again.
             bool current = row.Reservations != 0 || this.live.Contains(row.Id);
