@@ -60,17 +60,16 @@ sealed class AttachmentHttpTransport:IDisposable
  static TimeSpan? KnownBusyDelay(HttpResponseMessage response,ReadOnlySpan<byte> bytes)
  {
   if(response.StatusCode!=System.Net.HttpStatusCode.TooManyRequests||bytes.Length>64*1024)return null;
-  TimeSpan? delay;
   try
   {
    if(!response.Headers.TryGetValues("Retry-After",out var raw)||raw.Count()!=1)return null;var retry=response.Headers.RetryAfter;
    // Only a single delta Retry-After of one to two seconds counts as a known busy signal; dates,
    // other spans or repeated headers fall through to a normal error.
-   if(retry?.Date is not null||retry?.Delta is not { }value||value<TimeSpan.FromSeconds(1)||value>TimeSpan.FromSeconds(2))return null;delay=value;
+   if(retry?.Date is not null||retry?.Delta is not { }value||value<TimeSpan.FromSeconds(1)||value>TimeSpan.FromSeconds(2))return null;
    using var document=JsonDocument.Parse(bytes.ToArray());var root=document.RootElement;
    // The body must be exactly {"error":"ATTACHMENT_BUSY"} with no other properties for the request
    // to be retried.
-   return root.ValueKind is JsonValueKind.Object&&root.EnumerateObject().Count()==1&&root.TryGetProperty("error",out var code)&&code.ValueKind is JsonValueKind.String&&code.GetString()=="ATTACHMENT_BUSY"?delay:null;
+   return root.ValueKind is JsonValueKind.Object&&root.EnumerateObject().Count()==1&&root.TryGetProperty("error",out var code)&&code.ValueKind is JsonValueKind.String&&code.GetString()=="ATTACHMENT_BUSY"?value:null;
   }catch(Exception e) when(e is JsonException or InvalidOperationException or FormatException){return null;}
  }
  Task<T> JsonRequest<T>(HttpMethod method,string path,Func<string> auth,Action guard,object? body,CancellationToken ct,TimeSpan? timeout=null)=>workers.Run<T>(async token=>
@@ -107,7 +106,7 @@ sealed class AttachmentHttpTransport:IDisposable
   HashSet<int> seen=[];long total=0;
   // Every chunk is 4 MiB except the last, which holds the remainder; for 9 MiB the last chunk
   // (index 2) is 1 MiB.
-  foreach(var chunk in status.Chunks){int ready=chunk.Index==expected-1?(int)(length-(long)chunk.Index*ChunkSize):ChunkSize;if(chunk.Index<0||chunk.Index>=expected||!seen.Add(chunk.Index)||chunk.Length!=ready||!IsDigest(chunk.Sha256Hex))throw new IOException("Некорректный список блоков файла");total+=chunk.Length;}
+  foreach(var chunk in status.Chunks){int expectedLength=chunk.Index==expected-1?(int)(length-(long)chunk.Index*ChunkSize):ChunkSize;if(chunk.Index<0||chunk.Index>=expected||!seen.Add(chunk.Index)||chunk.Length!=expectedLength||!IsDigest(chunk.Sha256Hex))throw new IOException("Некорректный список блоков файла");total+=chunk.Length;}
   // ReceivedBytes must equal the listed chunk sizes, and a complete upload must list every chunk
   // and cover the whole length.
   if(total!=status.ReceivedBytes||status.State=="complete"&&(seen.Count!=expected||total!=length))throw new IOException("Некорректная длина загрузки");
