@@ -115,10 +115,10 @@ public sealed class NativeBridge(DeviceClient client, bool ownerMode, IUpdateAct
             };
             // These replies go out even when the UI may not be published, so lock and logout can
             // answer after they have locked, and update state stays readable.
-            var immediateUpdate = request.Action is "lock" or "logout" or "updateStatus" or "checkUpdate" or "downloadUpdate" or "installUpdate";
+            var immediate = request.Action is "lock" or "logout" or "updateStatus" or "checkUpdate" or "downloadUpdate" or "installUpdate";
             // A locked or hidden UI must not receive data; the action has still run, only its
             // result is withheld.
-            if (!immediateUpdate && !client.CanPublishUi(visibility))
+            if (!immediate && !client.CanPublishUi(visibility))
             {
                 // ready still answers with ok true and a minimal locked state so the interface can
                 // show the lock screen instead of an error.
@@ -127,7 +127,7 @@ public sealed class NativeBridge(DeviceClient client, bool ownerMode, IUpdateAct
                 return new(request.Id, false, null, "Приложение заблокировано.");
             }
             // Visibility goes back only with UI-gated replies; immediate ones carry null.
-            return new(request.Id, true, data, null, immediateUpdate ? null : visibility);
+            return new(request.Id, true, data, null, immediate ? null : visibility);
         }
         catch (Exception ex) when (ex is not OutOfMemoryException)
         {
