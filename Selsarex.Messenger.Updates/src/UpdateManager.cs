@@ -25,19 +25,19 @@ public sealed class UpdateManager:IUpdateActions,IDisposable{
  /// without waiting for the timer.
  /// </summary>
  void ActivityChanged(){if(!disposed&&!activity.Status.Busy)RequestAutomaticCheck();}
- public UpdateManager(UpdateProfile profile,IUpdateStateStore store,IPriorityUpdateInstaller installer,string privateDownloadDirectory,UpdateActivityGate activity,HttpMessageHandler? testHandler=null,TimeProvider? clock=null,IUpdatePreferencesStore? preferencesStore=null){
+ public UpdateManager(UpdateProfile profile,IUpdateStateStore store,IPriorityUpdateInstaller installer,string privateDownloadDirectory,UpdateActivityGate activity,HttpMessageHandler? handler=null,TimeProvider? clock=null,IUpdatePreferencesStore? preferencesStore=null){
   ArgumentNullException.ThrowIfNull(activity);this.activity=activity;profile.Validate();this.profile=profile;this.store=store;this.installer=installer;this.clock=clock??TimeProvider.System;
   directory=Path.GetFullPath(privateDownloadDirectory);this.preferencesStore=preferencesStore;
   // A damaged preferences file falls back to the defaults rather than preventing messaging startup.
   try{preferences=preferencesStore?.Read()??new(true,false,false);}catch(Exception error)when(error is not OutOfMemoryException){preferences=new(true,false,false);}
   status=new(string.IsNullOrEmpty(profile.PublicKeySpkiBase64)?"unconfigured":"idle",profile.InstalledVersion,profile.InstalledVersionCode,null,null,0,0,null,false);
-  testHandler??=new HttpClientHandler{AllowAutoRedirect=false,UseCookies=false,AutomaticDecompression=DecompressionMethods.None};
+  handler??=new HttpClientHandler{AllowAutoRedirect=false,UseCookies=false,AutomaticDecompression=DecompressionMethods.None};
   // A supplied HttpClientHandler is forced to the same settings, so a test handler cannot turn
   // redirects, cookies or decompression back on.
-  if(testHandler is HttpClientHandler actual){actual.AllowAutoRedirect=false;actual.UseCookies=false;actual.AutomaticDecompression=DecompressionMethods.None;}
+  if(handler is HttpClientHandler actual){actual.AllowAutoRedirect=false;actual.UseCookies=false;actual.AutomaticDecompression=DecompressionMethods.None;}
   // The infinite client timeout is deliberate. Each call sets its own deadline: 20 seconds for
   // checks and 20 minutes for downloads.
-  http=new(testHandler,disposeHandler:true){Timeout=Timeout.InfiniteTimeSpan};
+  http=new(handler,disposeHandler:true){Timeout=Timeout.InfiniteTimeSpan};
   activity.Changed+=ActivityChanged;
  }
  public async Task<UpdatePreferences> SetPreferencesAsync(UpdatePreferences value,CancellationToken cancellationToken=default){
