@@ -12,11 +12,11 @@ public sealed class WindowsVoiceSession {
  public Task Started=>started.Task;public Task<VoiceCompletion> Completion{get;}
  public static WindowsVoiceSession Record(WindowsVoiceFiles files,Func<bool> trustedNativeCurrent)=>new(files,trustedNativeCurrent,new WinMmApi(),()=>new MediaFoundationDecoder(),null,TimeSpan.FromSeconds(5),null);
  public static WindowsVoiceSession Play(VoicePreview preview,Func<bool> trustedNativeCurrent)=>new(preview.Store,trustedNativeCurrent,new WinMmApi(),()=>new MediaFoundationDecoder(),preview,TimeSpan.FromSeconds(5),null);
- internal WindowsVoiceSession(WindowsVoiceFiles files,Func<bool> current,IWaveApi io,Func<IAudioDecoder> decoder,VoicePreview? preview,TimeSpan stopBudget,TimeSpan? mediaBudget=null){
-  ArgumentNullException.ThrowIfNull(files);ArgumentNullException.ThrowIfNull(current);ArgumentNullException.ThrowIfNull(io);ArgumentNullException.ThrowIfNull(decoder);
+ internal WindowsVoiceSession(WindowsVoiceFiles files,Func<bool> current,IWaveApi io,Func<IAudioDecoder> decoderFactory,VoicePreview? preview,TimeSpan stopBudget,TimeSpan? mediaBudget=null){
+  ArgumentNullException.ThrowIfNull(files);ArgumentNullException.ThrowIfNull(current);ArgumentNullException.ThrowIfNull(io);ArgumentNullException.ThrowIfNull(decoderFactory);
   // Both budgets are capped: at most 5 seconds to stop, at most 120 seconds of media.
   if(stopBudget<=TimeSpan.Zero||stopBudget>TimeSpan.FromSeconds(5))throw new ArgumentOutOfRangeException(nameof(stopBudget));
-  this.files=files;this.authority=current;this.io=io;this.decoderFactory=decoder;this.preview=preview;this.stopBudget=stopBudget;this.mediaBudget=mediaBudget??TimeSpan.FromSeconds(120);
+  this.files=files;this.authority=current;this.io=io;this.decoderFactory=decoderFactory;this.preview=preview;this.stopBudget=stopBudget;this.mediaBudget=mediaBudget??TimeSpan.FromSeconds(120);
   if(this.mediaBudget<=TimeSpan.Zero||this.mediaBudget>TimeSpan.FromSeconds(120))throw new ArgumentOutOfRangeException(nameof(mediaBudget));claim=PhysicalMediaOwnership.Acquire(PhysicalMediaOwnership.NextOperationId());
   // If the worker cannot be started, the ownership claim is drained and torn down here; a failed
   // teardown quarantines the session before the exception is rethrown.
