@@ -89,11 +89,11 @@ public sealed class VoiceRtcHandoff
     public VoiceHostAccess Guard(VoiceHostAccess access) =>
         IsBlocked ? access with { CallActive = true } : access;
 
-    private static bool Hex(string? value, int length) =>
+    private static bool IsHex(string? value, int length) =>
         value is not null && value.Length == length && value.All(c => c is >= '0' and <= '9' or >= 'a' and <= 'f');
 
     /// <summary>
-    /// 32 random bytes give a 64-character lowercase hex ticket, the same shape Hex(value, 64)
+    /// 32 random bytes give a 64-character lowercase hex ticket, the same shape IsHex(value, 64)
     /// checks for page nonces.
     /// </summary>
     private static string Ticket() => Convert.ToHexStringLower(
@@ -103,7 +103,7 @@ public sealed class VoiceRtcHandoff
     {
         // 9007199254740991 is 2^53 - 1, the largest integer a JSON number can carry exactly in
         // JavaScript, so the epoch can reach the call page unchanged.
-        if (!Hex(callId, 32) || !Hex(conversationId, 32) || nativeEpoch is < 0 or > 9007199254740991L)
+        if (!IsHex(callId, 32) || !IsHex(conversationId, 32) || nativeEpoch is < 0 or > 9007199254740991L)
             throw new ArgumentException("Некорректный контекст передачи RTC.");
         lock (sync)
         {
@@ -167,7 +167,7 @@ public sealed class VoiceRtcHandoff
                 if (!Current || stopping) return;
                 // A null nonce is accepted here, but Request then throws, so only the
                 // VerifyNeverGranted path can finish a stop without a page nonce.
-                if (pageNonce is not null && !Hex(pageNonce, 64)) throw new ArgumentException("Некорректный nonce RTC.");
+                if (pageNonce is not null && !IsHex(pageNonce, 64)) throw new ArgumentException("Некорректный nonce RTC.");
                 stopping = true;
                 nonce = pageNonce;
                 // The teardown ticket is created once, when stopping begins, so repeated Request
@@ -278,7 +278,7 @@ public sealed class VoiceRtcHandoff
         /// </summary>
         public bool AcknowledgeTeardown(string? pageNonce, string? sessionTicket, string? teardownTicket)
         {
-            static bool Same(string? value, string expected) => Hex(value, 64) &&
+            static bool Same(string? value, string expected) => IsHex(value, 64) &&
                 System.Security.Cryptography.CryptographicOperations.FixedTimeEquals(
                     System.Text.Encoding.ASCII.GetBytes(value!), System.Text.Encoding.ASCII.GetBytes(expected));
             lock (owner.sync)

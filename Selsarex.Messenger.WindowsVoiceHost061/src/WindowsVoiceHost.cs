@@ -134,7 +134,7 @@ public sealed class WindowsVoiceHost : IAsyncDisposable
     /// Accepts exactly 32 lowercase hex characters. \z also rejects a trailing newline, which $
     /// would let through.
     /// </summary>
-    private static bool Id(string? value) => value is not null && Regex.IsMatch(value, "\\A[0-9a-f]{32}\\z");
+    private static bool IsHexId(string? value) => value is not null && Regex.IsMatch(value, "\\A[0-9a-f]{32}\\z");
 
     private static string Code(Exception error)
     {
@@ -152,7 +152,7 @@ public sealed class WindowsVoiceHost : IAsyncDisposable
             failure = "OWNER_MEDIA_DISABLED";
             return null;
         }
-        if (!Id(cid))
+        if (!IsHexId(cid))
         {
             failure = "INVALID_CONVERSATION";
             return null;
@@ -366,7 +366,7 @@ public sealed class WindowsVoiceHost : IAsyncDisposable
 
     public Task<VoiceHostStatus> PlayAsync(string? cid, string? id, bool nativeConsent)
     {
-        if (Id(id)) return BeginPlay(cid, id, nativeConsent);
+        if (IsHexId(id)) return BeginPlay(cid, id, nativeConsent);
         lock (sync)
         {
             failure = "INVALID_MESSAGE";
@@ -379,7 +379,7 @@ public sealed class WindowsVoiceHost : IAsyncDisposable
         Job? job;
         lock (sync)
         {
-            if (id is not null && !Id(id)) { failure = "INVALID_MESSAGE"; return StatusLocked(); }
+            if (id is not null && !IsHexId(id)) { failure = "INVALID_MESSAGE"; return StatusLocked(); }
             job = AdmitLocked(id is null ? Kind.DraftPreview : Kind.Incoming, cid, nativeConsent, id is null, id);
             if (job is null) return StatusLocked();
             // A preview only references the ready draft, which stays in place. Play works on a
