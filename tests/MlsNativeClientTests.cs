@@ -3,7 +3,7 @@ using Selsarex.Messenger.Crypto;
 
 namespace Selsarex.Tests;
 
-// Runs 004's MlsNativeClient against the native stand-in built from stubs/mls.
+// Runs Selsarex.Messenger.Crypto's MlsNativeClient against the native stand-in built from stubs/mls.
 public sealed class MlsNativeClientTests : IDisposable
 {
     private readonly MlsNativeClient alice = MlsNativeClient.Create("alice"u8), bob = MlsNativeClient.Create("bob"u8);

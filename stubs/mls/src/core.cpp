@@ -1,4 +1,4 @@
-// Stands in for the native MLS engine `selsarex_mls_core` (ABI 1) that 004's MlsNativeClient loads through P/Invoke.
+// Stands in for the native MLS engine `selsarex_mls_core` (ABI 1) that Selsarex.Messenger.Crypto's MlsNativeClient loads through P/Invoke.
 // Not MLS: groups of at most two members whose epoch secret travels in a welcome sealed to the key package's
 // X25519 key, AES-256-GCM for messages and commits, Ed25519 signatures, HKDF-SHA256 key schedule (OpenSSL 3).
 // The whole state of a handle is exported and imported as one snapshot.
